@@ -148,7 +148,7 @@ public sealed class FileClip
             for (int i = 0; i < items.Count; i++)
             {
                 if (items[i].D) continue;
-                await using var fs = new FileStream(sources[i], FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 64 * 1024, useAsync: true);
+                using var fs = new FileStream(sources[i], FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 64 * 1024, useAsync: true);
                 int n;
                 while ((n = await fs.ReadAsync(buf, ct)) > 0)
                 {
@@ -240,7 +240,7 @@ public sealed class FileClip
     {
         var msg = new byte[21 + count];
         msg[0] = type;
-        id.TryWriteBytes(msg.AsSpan(1, 16));
+        id.ToByteArray().CopyTo(msg, 1);
         BitConverter.TryWriteBytes(msg.AsSpan(17, 4), index);
         Buffer.BlockCopy(data, 0, msg, 21, count);
         return msg;
@@ -285,7 +285,7 @@ public sealed class FileClip
                 {
                     if (a == null || index < 0 || index >= a.Items.Count || a.Items[index].D)
                     { _send(Frame(7, id, index, Array.Empty<byte>(), 0)); continue; }
-                    await using var fs = new FileStream(a.Sources[index], FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 64 * 1024, useAsync: true);
+                    using var fs = new FileStream(a.Sources[index], FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 64 * 1024, useAsync: true);
                     int n;
                     var clock = Stopwatch.StartNew();
                     long sent = 0;
@@ -322,7 +322,7 @@ public sealed class FileClip
         {
             if (type == 1 || type == 7) // Chunk / end-of-entry (7)
             {
-                var id = new Guid(data.AsSpan(1, 16));
+                var id = new Guid(data.AsSpan(1, 16).ToArray());
                 int idx = BitConverter.ToInt32(data, 17);
                 if (_streams.TryGetValue((id, idx), out var f))
                 {
@@ -345,7 +345,7 @@ public sealed class FileClip
 
                 case 5: // Fetch — stream an announcement.
                 {
-                    var id = new Guid(data.AsSpan(1, 16));
+                    var id = new Guid(data.AsSpan(1, 16).ToArray());
                     Announced2? a;
                     lock (_announced) _announced.TryGetValue(id, out a);
                     if (a != null) _ = SendAsync(a.Paths, id);
@@ -353,7 +353,7 @@ public sealed class FileClip
                 }
                 case 6: // Range — streams this entry alone, so one stalled
                 {       // file does not hold back its neighbours.
-                    var sid = new Guid(data.AsSpan(1, 16));
+                    var sid = new Guid(data.AsSpan(1, 16).ToArray());
                     _streamRequests.Writer.TryWrite((sid, BitConverter.ToInt32(data, 17)));
                     StartStreamWorker();
                     break;
@@ -378,7 +378,7 @@ public sealed class FileClip
 
                 default:
                 {
-                    var id = new Guid(data.AsSpan(1, 16));
+                    var id = new Guid(data.AsSpan(1, 16).ToArray());
                     Incoming? inc; lock (_incoming) _incoming.TryGetValue(id, out inc);
                     if (inc is null)
                     {

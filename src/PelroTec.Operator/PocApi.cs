@@ -346,7 +346,7 @@ internal sealed class PocApi : IDisposable
     }
 
     /// <summary>Token varsa Authorization: Bearer, yoksa X-Poc-Key — aynı yol, aynı çağrı.</summary>
-    private async Task<JsonDocument> SendAsync(HttpMethod method, string path, object? body,
+    private async Task<JsonDocument> SendAsync(HttpMethod method, string path, object? body = null,
         CancellationToken ct = default)
     {
         if (Server is null) throw new PocApiException("no_server");

@@ -138,7 +138,7 @@ sealed class RemoteView : Control
                 // Ölçekleniyorsa HALFTONE, 1:1'de hızlı COLORONCOLOR.
                 bool scaling = dest.Width != fw || dest.Height != fh;
                 SetStretchBltMode(hdc, scaling ? HALFTONE : COLORONCOLOR);
-                if (scaling) SetBrushOrgEx(hdc, 0, 0, 0);
+                if (scaling) SetBrushOrgEx(hdc, 0, 0, IntPtr.Zero);
                 var bmi = new BITMAPINFOHEADER
                 {
                     biSize = (uint)Marshal.SizeOf<BITMAPINFOHEADER>(),

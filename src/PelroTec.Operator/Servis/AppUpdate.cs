@@ -80,8 +80,8 @@ internal static class AppUpdate
             throw new InvalidOperationException($"İndirilemedi (HTTP {(int)res.StatusCode}).");
 
         var total = res.Content.Headers.ContentLength ?? latest.Size;
-        await using (var src = await res.Content.ReadAsStreamAsync())
-        await using (var dst = File.Create(file))
+        using (var src = await res.Content.ReadAsStreamAsync())
+        using (var dst = File.Create(file))
         {
             var buf = new byte[81920];
             long done = 0; int n;
@@ -110,7 +110,7 @@ internal static class AppUpdate
         if (Product.ServiceRegistered && Product.Installed is { Flavor: Flavor.Operator })
         {
             try { File.WriteAllText(ShowMarker, DateTimeOffset.UtcNow.ToString("O")); } catch { }
-            var outcome = await HostPipe.SendAsync(new HostCommand("update", File: file), 30000)
+            var outcome = await HostPipe.SendAsync(new HostCommand("update", Path: file), 30000)
                 ?? throw new InvalidOperationException("Servise ulaşılamadı. Servis çalışıyor mu?");
             if (!string.IsNullOrEmpty(outcome.Result) && outcome.Result != "ok")
                 throw new InvalidOperationException(outcome.Result);

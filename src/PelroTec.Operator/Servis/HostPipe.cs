@@ -7,7 +7,6 @@ using SIPSorcery.Media;
 using SIPSorcery.Net;
 using SIPSorceryMedia.Abstractions;
 using SIPSorceryMedia.Encoders;
-using TempoProtocol;
 
 namespace PelroTec.Operator.Servis;
 

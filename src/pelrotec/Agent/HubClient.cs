@@ -72,7 +72,7 @@ public sealed class HubClient : IAsyncDisposable
         catch (Exception ex) { _pending.TryRemove(id, out _); throw new HubInvokeException("send_failed: " + ex.Message); }
 
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30)); // safety cap
-        await using var reg = timeout.Token.Register(() => tcs.TrySetException(new HubInvokeException("invoke_timeout")));
+        using var reg = timeout.Token.Register(() => tcs.TrySetException(new HubInvokeException("invoke_timeout")));
         return await tcs.Task;
     }
 

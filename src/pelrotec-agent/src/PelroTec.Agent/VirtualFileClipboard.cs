@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
+using IDataObject = System.Runtime.InteropServices.ComTypes.IDataObject;
 using System.Runtime.Versioning;
 
 namespace PelroTec.Agent;

@@ -161,7 +161,7 @@ internal sealed class SetupWizard : Form
 
     protected override void OnLoad(EventArgs e)
     {
-        var factor = DeviceDpi / 96f;
+        var factor = UiKit.Dpi(this) / 96f;
         if (Math.Abs(factor - 1f) > 0.01f)
         {
             _k = factor;
@@ -482,7 +482,7 @@ internal sealed class SetupWizard : Form
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            int D(int v) => LogicalToDeviceUnits(v);
+            int D(int v) => v * UiKit.Dpi(this) / 96;
             var g = e.Graphics;
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;

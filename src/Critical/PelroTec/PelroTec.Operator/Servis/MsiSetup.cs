@@ -45,7 +45,7 @@ internal static class MsiSetup
             using var res = await http.GetAsync($"/d/setup/{(host ? "host" : "operator")}.msi", HttpCompletionOption.ResponseHeadersRead);
             if (!res.IsSuccessStatusCode)
                 throw new InvalidOperationException($"Kurulum paketi sunucudan indirilemedi (HTTP {(int)res.StatusCode}). Sunucu güncel değilse önce sunucuyu güncelleyin.");
-            await using var fs = File.Create(msi);
+            using var fs = File.Create(msi);
             await res.Content.CopyToAsync(fs);
         }
 
