@@ -1,0 +1,28 @@
+#!/usr/bin/env bash
+# Starts PelroTec.exe under Mono in the mode given (none: the operator window), e.g.
+#   ./start.sh --setup      ./start.sh --agent      ./start.sh --tray
+# Builds it, runs a copy in out/mono with the Windows DLLs mapped to stubs/, starts Xvfb on :99
+# when there is no display, and the server stand-in on 127.0.0.1:$PELROTEC_PORT (5080) when it is
+# not running. A first start points the operator settings at that server.
+set -euo pipefail
+cd "$(dirname "$0")"
+port=${PELROTEC_PORT:-5080}
+dotnet build src/PelroTec.csproj -nologo -v q -clp:ErrorsOnly
+[ -f stubs/native/Makefile ] && make -s -C stubs/native
+mkdir -p out/mono
+cp -ru src/bin/Debug/net48/. out/mono/
+stubs/mono/map out/mono
+if [ -z "${DISPLAY:-}" ]; then
+  export DISPLAY=:99
+  pgrep -f "Xvfb :99" >/dev/null || { Xvfb :99 -screen 0 1280x800x24 >/dev/null 2>&1 & sleep 1; }
+fi
+if [ -d stubs/server ] && ! curl -sf "http://127.0.0.1:$port/api/health" >/dev/null; then
+  stubs/server/run "$port" >out/server.log 2>&1 &
+  for _ in $(seq 60); do curl -sf "http://127.0.0.1:$port/api/health" >/dev/null && break; sleep 0.5; done
+fi
+settings="${XDG_CONFIG_HOME:-$HOME/.config}/PelroTec/operator.json"
+if [ ! -f "$settings" ]; then
+  mkdir -p "$(dirname "$settings")"
+  echo "{\"server\": \"http://127.0.0.1:$port\"}" >"$settings"
+fi
+exec mono out/mono/PelroTec.exe "$@"

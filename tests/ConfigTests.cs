@@ -1,0 +1,25 @@
+using PelroTec.Operator;
+
+namespace PelroTec.Tests;
+
+public class ConfigTests
+{
+    [Fact]
+    public void HostConfig_keeps_its_device_key_once_made()
+    {
+        var cfg = new HostConfig { Name = "Kasa-1", ConnectId = "123456789" };
+        var key = cfg.DeviceKey();
+        cfg.Save();
+
+        var again = HostConfig.Load()!;
+        Assert.Equal("Kasa-1", again.Name);
+        Assert.Equal(key, again.DeviceKey());
+        Assert.Equal(64, key.Length);
+    }
+
+    [Theory]
+    [InlineData("123456789", "123 456 789")]
+    [InlineData("123 456 789", "123 456 789")]
+    [InlineData(null, "-")]
+    public void Connect_ids_show_in_groups_of_three(string? id, string shown) => Assert.Equal(shown, UiKit.FormatId(id));
+}
