@@ -3,7 +3,8 @@
 # there is no display). Ends with "N passed, N failed".
 set -uo pipefail
 cd "$(dirname "$0")"
-dotnet build tests/PelroTec.Tests.csproj -nologo -v q -clp:ErrorsOnly || exit 1
+dotnet build stubs/server/PelroTec.Server.csproj -nologo -v q -clp:"ErrorsOnly;NoSummary" || exit 1
+dotnet build tests/PelroTec.Tests.csproj -nologo -v q -clp:"ErrorsOnly;NoSummary" || exit 1
 out=tests/bin/Debug/net48
 stubs/mono/map "$out"
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
