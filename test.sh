@@ -3,6 +3,7 @@
 # there is no display). Ends with "N passed, N failed".
 set -uo pipefail
 cd "$(dirname "$0")"
+make -s -C stubs/native || exit 1
 dotnet build stubs/server/PelroTec.Server.csproj -nologo -v q -clp:"ErrorsOnly;NoSummary" || exit 1
 dotnet build tests/PelroTec.Tests.csproj -nologo -v q -clp:"ErrorsOnly;NoSummary" || exit 1
 out=tests/bin/Debug/net48

@@ -1,0 +1,82 @@
+using PelroTec.Agent;
+using PelroTec.Operator;
+
+namespace PelroTec.Tests;
+
+/// <summary>The customer's side of a support session: HostService and AgentSession against the server
+/// stand-in, joined by an operator's ViewerSession as the main window joins it.</summary>
+[Collection("server")]
+public class HostFlowTests(ServerFixture server)
+{
+    /// <summary>Runs a hidden form's message loop, as the agent does.</summary>
+    sealed class UiThread : IDisposable
+    {
+        public Form Form { get; private set; } = null!;
+
+        public UiThread()
+        {
+            var ready = new ManualResetEventSlim();
+            var t = new Thread(() =>
+            {
+                Form = new Form { ShowInTaskbar = false, Opacity = 0 };
+                _ = Form.Handle;
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            ready.Wait();
+        }
+
+        public T Run<T>(Func<T> f) => (T)Form.Invoke(f);
+
+        public void Dispose() => Form.BeginInvoke(new Action(Application.ExitThread));
+    }
+
+    static async Task Until(Func<bool> done, string what, int ms = 15000)
+    {
+        for (var t = 0; t < ms && !done(); t += 50) await Task.Delay(50);
+        Assert.True(done(), what);
+    }
+
+    [Fact]
+    public async Task An_operator_connects_by_id_sees_the_screen_and_sends_clipboard_text()
+    {
+        using var ui = new UiThread();
+        var key = HostConfig.NewKey();
+        var host = ui.Run(() => new HostService(ui.Form, new HostOptions
+        {
+            Server = () => server.Url, Label = () => "Kasa PC", DeviceKey = () => key,
+            Unattended = () => true, Notify = () => false,
+        }));
+        await ui.Run(() => host.OpenAsync());
+        await Until(() => host.Ready && host.ConnectId != null, "host not ready");
+
+        using var api = server.Api(await server.SignInAsync());
+        var wrong = await Assert.ThrowsAsync<PocApiException>(() => api.ConnectByIdAsync(host.ConnectId!, "Mehmet Kaya", "yanlış"));
+        Assert.Equal("password_invalid", wrong.Code);
+        var connect = await api.ConnectByIdAsync(host.ConnectId!, "Mehmet Kaya", host.Password);
+
+        await using var viewer = new ViewerSession(server.Url, connect.Invite, "Mehmet Kaya", new ViewerPrefs("auto", 0));
+        var frames = 0;
+        viewer.FrameReady += () => Interlocked.Increment(ref frames);
+        var monitors = new TaskCompletionSource<IReadOnlyList<RemoteMonitor>>();
+        viewer.MonitorsChanged += (list, _) => monitors.TrySetResult(list);
+        await viewer.StartAsync();
+
+        await Until(() => viewer.State == ViewerState.Connected, "viewer not connected: " + viewer.State);
+        await Until(() => frames > 0 && viewer.Frame.HasFrame, "no picture of the host's screen");
+        var mon = Assert.Single(await monitors.Task);
+        Assert.Equal((mon.Width, mon.Height), (viewer.Frame.Width, viewer.Frame.Height));
+        Assert.True(host.InSession);
+        Assert.Equal(["Mehmet Kaya"], host.Operators);
+        Assert.True(viewer.CustomerControl);
+
+        Assert.True(viewer.SendClipboard("kopyalanan metin"));
+        await Until(() => host.ClipText == "kopyalanan metin", "clipboard text did not reach the host");
+
+        await viewer.LeaveAsync();
+        await Until(() => !host.InSession, "host still in session after the operator left");
+        await ui.Run(() => host.StopAsync());
+    }
+}
