@@ -80,3 +80,56 @@ public class HostFlowTests(ServerFixture server)
         await ui.Run(() => host.StopAsync());
     }
 }
+
+[Collection("server")]
+public class ConsentTests(ServerFixture server)
+{
+    async Task<(AgentSession Host, ViewerSession Viewer)> JoinAsync(Func<ConsentRequest, Task<ConsentAnswer>> consent)
+    {
+        var monitor = PelroTec.InputHelper.Monitors.List()[0];
+        var host = await AgentSession.CreateHostAsync(server.Url, "Depo PC", HostConfig.NewKey(), monitor, "");
+        host.ConsentHandler = consent;
+        await host.StartAsync();
+        using var api = server.Api(await server.SignInAsync());
+        var connect = await api.ConnectByIdAsync(host.ConnectId!, "Mehmet Kaya", host.Password);
+        var viewer = new ViewerSession(server.Url, connect.Invite, "Mehmet Kaya", new ViewerPrefs("auto", 0));
+        await viewer.StartAsync();
+        return (host, viewer);
+    }
+
+    static async Task Until(Func<bool> done, string what)
+    {
+        for (var t = 0; t < 15000 && !done(); t += 50) await Task.Delay(50);
+        Assert.True(done(), what);
+    }
+
+    [Fact]
+    public async Task A_refused_operator_is_turned_away()
+    {
+        ConsentRequest? asked = null;
+        var (host, viewer) = await JoinAsync(r => { asked = r; return Task.FromResult(new ConsentAnswer(false, false, false)); });
+        await Until(() => viewer.State == ViewerState.Ended, "viewer not ended after refusal");
+        Assert.True(asked!.Trusted);
+        Assert.Equal("Mehmet Kaya", asked.Name);
+        await viewer.DisposeAsync();
+        await host.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task An_approved_operator_sends_a_file_the_host_takes()
+    {
+        PeerSession.FileDropDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pelrotec-host-" + Guid.NewGuid().ToString("N"))).FullName;
+        var (host, viewer) = await JoinAsync(_ => Task.FromResult(new ConsentAnswer(true, true, true)));
+        var received = new TaskCompletionSource<IReadOnlyList<string>>();
+        host.FilesReceived += p => received.TrySetResult(p);
+        await Until(() => viewer.State == ViewerState.Connected && viewer.CustomerControl == true, "no info: control " + viewer.CustomerControl);
+
+        var file = Path.Combine(Path.GetTempPath(), "fatura-" + Guid.NewGuid().ToString("N") + ".txt");
+        File.WriteAllText(file, "fatura 42");
+        viewer.SendFiles([file]);
+        Assert.True(await Task.WhenAny(received.Task, Task.Delay(15000)) == received.Task, "no file on the host");
+        Assert.Equal("fatura 42", File.ReadAllText(Assert.Single(received.Task.Result)));
+        await viewer.DisposeAsync();
+        await host.DisposeAsync();
+    }
+}
