@@ -70,11 +70,11 @@ app.MapPost("/api/auth/login", async (HttpContext c) =>
     lock (s.Gate)
     {
         var u = s.Seed.Users.FirstOrDefault(x => string.Equals(x.Email, Str(b, "email")?.Trim(), StringComparison.OrdinalIgnoreCase));
-        if (u == null || u.Password != Str(b, "password")) throw new ApiError("invalid_credentials", 401);
+        if (u == null || u.Password != Str(b, "password")) throw new ApiError("invalid_credentials", 401, "E-posta veya parola hatalı.");
         if (u.TotpSecret != null)
         {
             if (string.IsNullOrWhiteSpace(Str(b, "code"))) return Results.Ok(new { need2fa = true });
-            if (!State.TotpOk(u.TotpSecret, Str(b, "code"))) throw new ApiError("invalid_code", 401);
+            if (!State.TotpOk(u.TotpSecret, Str(b, "code"))) throw new ApiError("invalid_code", 401, "Doğrulama kodu hatalı.");
         }
         var token = State.NewToken(32);
         s.Tokens[token] = u;

@@ -319,7 +319,7 @@ internal sealed class AgentSession : IAsyncDisposable
         bool _control_allowed, _files_allowed, _secure;
         double _captureMs, _encodeMs, _loopFps;
         bool _moving;
-        int _targetKbps = 2000;
+        int _targetKbps = 2500;
 
         public string OperatorId { get; }
         public string OperatorName { get; }
@@ -375,8 +375,9 @@ internal sealed class AgentSession : IAsyncDisposable
             try
             {
                 using var doc = JsonDocument.Parse(json);
-                if (doc.RootElement.TryGetProperty("maxKbps", out var k) && k.ValueKind == JsonValueKind.Number && k.GetInt32() > 0)
-                    _targetKbps = k.GetInt32();
+                var hint = doc.RootElement.TryGetProperty("hint", out var h) ? h.GetString() : null;
+                _targetKbps = doc.RootElement.TryGetProperty("maxKbps", out var k) && k.ValueKind == JsonValueKind.Number && k.GetInt32() > 0
+                    ? k.GetInt32() : hint switch { "quality" => 8000, "speed" => 1000, _ => 2500 };
             }
             catch (JsonException) { }
         }

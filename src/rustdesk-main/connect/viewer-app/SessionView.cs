@@ -69,6 +69,47 @@ internal sealed class SessionView : UserControl
         }
     }
 
+    public SessionView(Uri server, string invite, string operatorName, string customerName, string subtitle, ViewerPrefs prefs)
+    {
+        OperatorName = operatorName;
+        CustomerName = customerName;
+        Subtitle = subtitle;
+        Prefs = prefs;
+        BackColor = Color.White;
+        _session = new ViewerSession(server, invite, operatorName, prefs);
+        _view = new RemoteView(_session.Frame, _session.SendControl) { Dock = DockStyle.Fill };
+        _viewHost = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(13, 17, 23) };
+        _viewHost.Controls.Add(_view);
+        _side = new Panel { Dock = DockStyle.Right, Width = 300, BackColor = Color.White, Visible = false };
+        _chatPanel = new Panel { Dock = DockStyle.Right, Width = 290, BackColor = Color.White, Visible = false, Padding = new Padding(10, 0, 8, 8) };
+        _chat = new ChatBox();
+        _stats = new Label { AutoSize = true, Font = new Font("Consolas", 8.5f), ForeColor = UiKit.Ink };
+        _participants = new ListBox { Dock = DockStyle.Top, Height = 80, BorderStyle = BorderStyle.None, IntegralHeight = false };
+        _log = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = Color.White, BorderStyle = BorderStyle.None };
+        _statsTimer = new System.Windows.Forms.Timer { Interval = 1000 };
+        _statsTimer.Tick += OnStatsTick;
+        _clipboard = new ClipboardWatcher();
+        BuildSide();
+        BuildChat();
+        Controls.Add(_viewHost);
+        Controls.Add(_chatPanel);
+        Controls.Add(_side);
+
+        _session.Log += OnSessionLog;
+        _session.StateChanged += OnSessionState;
+        _session.ParticipantsChanged += OnParticipants;
+        _session.FrameReady += _view.OnFrame;
+        _session.ClipboardReceived += OnRemoteClipboard;
+        _session.FilesReceived += OnRemoteFiles;
+        _session.ChatReceived += OnChat;
+        _session.MonitorsChanged += OnMonitors;
+        _session.HostRestarted += OnHostRestarted;
+        _session.SecureDesktopChanged += OnSecureDesktop;
+        _session.ColleagueAnswered += OnInviteAnswer;
+        _clipboard.TextCopied += OnLocalClipboard;
+        _clipboard.FilesCopied += OnLocalFiles;
+    }
+
     void BuildChat()
     {
         var divider = new Panel { Dock = DockStyle.Left, Width = 1, BackColor = Color.FromArgb(226, 231, 240) };
