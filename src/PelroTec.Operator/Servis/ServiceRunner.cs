@@ -1,0 +1,6 @@
+namespace PelroTec.Operator.Servis;
+
+internal static class ServiceRunner
+{
+    public static int Run() => throw new NotImplementedException();
+}
