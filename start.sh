@@ -10,7 +10,11 @@ port=${PELROTEC_PORT:-5080}
 dotnet build src/PelroTec.csproj -nologo -v q -clp:ErrorsOnly
 [ -f stubs/native/Makefile ] && make -s -C stubs/native
 mkdir -p out/mono
-cp -ru src/bin/Debug/net48/. out/mono/
+# Replace changed files by renaming, so that a copy already running keeps its own files.
+for f in src/bin/Debug/net48/*; do
+  t="out/mono/$(basename "$f")"
+  cmp -s "$f" "$t" || { cp "$f" "$t.new" && mv -f "$t.new" "$t"; }
+done
 stubs/mono/map out/mono
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:99

@@ -9,7 +9,7 @@ namespace PelroTec;
 /// </summary>
 static class Compat
 {
-    static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
+    public static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
     static string? _processPath;
 
     extension(Environment)
@@ -50,6 +50,21 @@ static class Compat
                 if (box.IsHandleCreated) Apply(); else box.HandleCreated += (_, _) => Apply();
             }
         }
+    }
+
+    /// <summary>Mono's WinForms puts the X key code where Windows puts the scan code (WM_KEYDOWN lParam):
+    /// X key code = Linux evdev code + 8, and evdev codes are set 1 scan codes, E0-prefixed ones apart.</summary>
+    public static (ushort Scan, bool Extended) ScanFromXKeyCode(ushort xKeyCode)
+    {
+        int evdev = xKeyCode - 8;
+        return evdev switch
+        {
+            96 => (0x1C, true), 97 => (0x1D, true), 98 => (0x35, true), 99 => (0x37, true), 100 => (0x38, true),
+            102 => (0x47, true), 103 => (0x48, true), 104 => (0x49, true), 105 => (0x4B, true), 106 => (0x4D, true),
+            107 => (0x4F, true), 108 => (0x50, true), 109 => (0x51, true), 110 => (0x52, true), 111 => (0x53, true),
+            125 => (0x5B, true), 126 => (0x5C, true), 127 => (0x5D, true), 89 => (0x73, false), 124 => (0x7D, false),
+            _ => ((ushort)Math.Max(0, evdev), false),
+        };
     }
 
     [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]

@@ -575,6 +575,7 @@ internal sealed class MainWindow : Form
     async Task CloseSessionAsync(SessionView view, TabPage page)
     {
         await view.LeaveAsync();
+        if (_tabs.SelectedTab == page) _tabs.SelectedIndex = 0;
         _tabs.TabPages.Remove(page);
         view.Dispose();
         page.Dispose();

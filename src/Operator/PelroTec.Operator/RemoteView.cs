@@ -289,6 +289,7 @@ sealed class RemoteView : Control
                     int flags = unchecked((int)(long)m.LParam);
                     var scanCode = (ushort)((flags >> 16) & 0xFF);
                     bool extended = (flags & (1 << 24)) != 0;
+                    if (Compat.IsMono) (scanCode, extended) = Compat.ScanFromXKeyCode(scanCode);
                     bool down = m.Msg is WM_KEYDOWN or WM_SYSKEYDOWN;
                     if (InputHelper.ScanCodes.TryGetCode(scanCode, extended, out var code))
                         _send($"{{\"t\":\"k\",\"code\":\"{code}\",\"d\":{(down ? "true" : "false")}}}");
