@@ -8,41 +8,10 @@ namespace PelroTec.Tests;
 [Collection("server")]
 public class HostFlowTests(ServerFixture server)
 {
-    /// <summary>Runs a hidden form's message loop, as the agent does.</summary>
-    sealed class UiThread : IDisposable
-    {
-        public Form Form { get; private set; } = null!;
-
-        public UiThread()
-        {
-            var ready = new ManualResetEventSlim();
-            var t = new Thread(() =>
-            {
-                Form = new Form { ShowInTaskbar = false, Opacity = 0 };
-                _ = Form.Handle;
-                ready.Set();
-                Application.Run();
-            }) { IsBackground = true };
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            ready.Wait();
-        }
-
-        public T Run<T>(Func<T> f) => (T)Form.Invoke(f);
-
-        public void Dispose() => Form.BeginInvoke(new Action(Application.ExitThread));
-    }
-
-    static async Task Until(Func<bool> done, string what, int ms = 15000)
-    {
-        for (var t = 0; t < ms && !done(); t += 50) await Task.Delay(50);
-        Assert.True(done(), what);
-    }
-
     [Fact]
     public async Task An_operator_connects_by_id_sees_the_screen_and_sends_clipboard_text()
     {
-        using var ui = new UiThread();
+        var ui = UiThread.Shared;
         var key = HostConfig.NewKey();
         var host = ui.Run(() => new HostService(ui.Form, new HostOptions
         {
@@ -50,7 +19,7 @@ public class HostFlowTests(ServerFixture server)
             Unattended = () => true, Notify = () => false,
         }));
         await ui.Run(() => host.OpenAsync());
-        await Until(() => host.Ready && host.ConnectId != null, "host not ready");
+        await Ui.Until(() => host.Ready && host.ConnectId != null, "host not ready");
 
         using var api = server.Api(await server.SignInAsync());
         var wrong = await Assert.ThrowsAsync<PocApiException>(() => api.ConnectByIdAsync(host.ConnectId!, "Mehmet Kaya", "yanlış"));
@@ -64,8 +33,8 @@ public class HostFlowTests(ServerFixture server)
         viewer.MonitorsChanged += (list, _) => monitors.TrySetResult(list);
         await viewer.StartAsync();
 
-        await Until(() => viewer.State == ViewerState.Connected, "viewer not connected: " + viewer.State);
-        await Until(() => frames > 0 && viewer.Frame.HasFrame, "no picture of the host's screen");
+        await Ui.Until(() => viewer.State == ViewerState.Connected, "viewer not connected: " + viewer.State);
+        await Ui.Until(() => frames > 0 && viewer.Frame.HasFrame, "no picture of the host's screen");
         var mon = Assert.Single(await monitors.Task);
         Assert.Equal((mon.Width, mon.Height), (viewer.Frame.Width, viewer.Frame.Height));
         Assert.True(host.InSession);
@@ -73,10 +42,10 @@ public class HostFlowTests(ServerFixture server)
         Assert.True(viewer.CustomerControl);
 
         Assert.True(viewer.SendClipboard("kopyalanan metin"));
-        await Until(() => host.ClipText == "kopyalanan metin", "clipboard text did not reach the host");
+        await Ui.Until(() => host.ClipText == "kopyalanan metin", "clipboard text did not reach the host");
 
         await viewer.LeaveAsync();
-        await Until(() => !host.InSession, "host still in session after the operator left");
+        await Ui.Until(() => !host.InSession, "host still in session after the operator left");
         await ui.Run(() => host.StopAsync());
     }
 }
@@ -97,18 +66,12 @@ public class ConsentTests(ServerFixture server)
         return (host, viewer);
     }
 
-    static async Task Until(Func<bool> done, string what)
-    {
-        for (var t = 0; t < 15000 && !done(); t += 50) await Task.Delay(50);
-        Assert.True(done(), what);
-    }
-
     [Fact]
     public async Task A_refused_operator_is_turned_away()
     {
         ConsentRequest? asked = null;
         var (host, viewer) = await JoinAsync(r => { asked = r; return Task.FromResult(new ConsentAnswer(false, false, false)); });
-        await Until(() => viewer.State == ViewerState.Ended, "viewer not ended after refusal");
+        await Ui.Until(() => viewer.State == ViewerState.Ended, "viewer not ended after refusal");
         Assert.True(asked!.Trusted);
         Assert.Equal("Mehmet Kaya", asked.Name);
         await viewer.DisposeAsync();
@@ -122,7 +85,7 @@ public class ConsentTests(ServerFixture server)
         var (host, viewer) = await JoinAsync(_ => Task.FromResult(new ConsentAnswer(true, true, true)));
         var received = new TaskCompletionSource<IReadOnlyList<string>>();
         host.FilesReceived += p => received.TrySetResult(p);
-        await Until(() => viewer.State == ViewerState.Connected && viewer.CustomerControl == true, "no info: control " + viewer.CustomerControl);
+        await Ui.Until(() => viewer.State == ViewerState.Connected && viewer.CustomerControl == true, "no info: control " + viewer.CustomerControl);
 
         var file = Path.Combine(Path.GetTempPath(), "fatura-" + Guid.NewGuid().ToString("N") + ".txt");
         File.WriteAllText(file, "fatura 42");
@@ -130,6 +93,39 @@ public class ConsentTests(ServerFixture server)
         Assert.True(await Task.WhenAny(received.Task, Task.Delay(15000)) == received.Task, "no file on the host");
         Assert.Equal("fatura 42", File.ReadAllText(Assert.Single(received.Task.Result)));
         await viewer.DisposeAsync();
+        await host.DisposeAsync();
+    }
+}
+
+[Collection("server")]
+public class SessionViewTests(ServerFixture server)
+{
+    [Fact]
+    public async Task A_session_view_connects_shows_the_monitors_and_leaves()
+    {
+        var host = await AgentSession.CreateHostAsync(server.Url, "Ofis PC", HostConfig.NewKey(), PelroTec.InputHelper.Monitors.List()[0], "");
+        host.ConsentHandler = _ => Task.FromResult(new ConsentAnswer(true, true, true));
+        IReadOnlyList<ParticipantView> roster = [];
+        host.ParticipantsChanged += list => roster = list;
+        await host.StartAsync();
+        using var api = server.Api(await server.SignInAsync());
+        var connect = await api.ConnectByIdAsync(host.ConnectId!, "Mehmet Kaya", host.Password);
+
+        var ui = UiThread.Shared;
+        var view = ui.Run(() =>
+        {
+            var v = new SessionView(server.Url, connect.Invite, "Mehmet Kaya", "Ofis PC", "ID " + host.ConnectId, new ViewerPrefs("auto", 0)) { Dock = DockStyle.Fill, IsCurrent = true };
+            ui.Form.Controls.Add(v);
+            _ = v.Handle;
+            return v;
+        });
+        await Ui.Until(() => view.State == ViewerState.Connected && view.StateText == "Bağlı", "session view not connected: " + view.StateText);
+        await Ui.Until(() => view.Monitors.Count == 1 && view.LastStats?.Width > 0, "no monitors or picture in the view");
+        Assert.Contains(roster, p => p.Role == "operator" && p.State == "approved" && p.Name == "Mehmet Kaya");
+
+        await ui.Run(() => view.LeaveAsync());
+        ui.Run(() => { ui.Form.Controls.Remove(view); view.Dispose(); return 0; });
+        await Ui.Until(() => !roster.Any(p => p.Role == "operator"), "operator still in the room");
         await host.DisposeAsync();
     }
 }

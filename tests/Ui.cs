@@ -1,0 +1,37 @@
+namespace PelroTec.Tests;
+
+/// <summary>Runs a hidden form's message loop on its own thread, as the agent and the tray do. One for all
+/// tests: Mono's WinForms does not take a second UI thread after the first has ended.</summary>
+sealed class UiThread
+{
+    static readonly Lazy<UiThread> Instance = new(() => new UiThread());
+    public static UiThread Shared => Instance.Value;
+
+    public Form Form { get; private set; } = null!;
+
+    UiThread()
+    {
+        var ready = new ManualResetEventSlim();
+        var t = new Thread(() =>
+        {
+            Form = new Form { ShowInTaskbar = false, Opacity = 0 };
+            _ = Form.Handle;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        ready.Wait();
+    }
+
+    public T Run<T>(Func<T> f) => (T)Form.Invoke(f);
+}
+
+static class Ui
+{
+    public static async Task Until(Func<bool> done, string what, int ms = 15000)
+    {
+        for (var t = 0; t < ms && !done(); t += 50) await Task.Delay(50);
+        Assert.True(done(), what);
+    }
+}
