@@ -7,14 +7,19 @@ public class ConfigTests
     [Fact]
     public void HostConfig_keeps_its_device_key_once_made()
     {
-        var cfg = new HostConfig { Name = "Kasa-1", ConnectId = "123456789" };
-        var key = cfg.DeviceKey();
-        cfg.Save();
+        var saved = HostConfig.Load();
+        try
+        {
+            var cfg = new HostConfig { Name = "Kasa-1", ConnectId = "123456789" };
+            var key = cfg.DeviceKey();
+            cfg.Save();
 
-        var again = HostConfig.Load()!;
-        Assert.Equal("Kasa-1", again.Name);
-        Assert.Equal(key, again.DeviceKey());
-        Assert.Equal(64, key.Length);
+            var again = HostConfig.Load()!;
+            Assert.Equal("Kasa-1", again.Name);
+            Assert.Equal(key, again.DeviceKey());
+            Assert.Equal(64, key.Length);
+        }
+        finally { saved?.Save(); }
     }
 
     [Theory]

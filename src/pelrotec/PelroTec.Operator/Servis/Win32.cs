@@ -77,6 +77,73 @@ internal static class Win32
 
     [DllImport("advapi32.dll", SetLastError = true)]
     public static extern bool CloseServiceHandle(nint handle);
+
+    // ---- servis sürecinin kendisi (ServiceRunner) ----
+
+    public const int SERVICE_RUNNING = 4, SERVICE_STOP_PENDING = 3, SERVICE_ACCEPT_STOP = 1, SERVICE_ACCEPT_SHUTDOWN = 4;
+    public const int SERVICE_CONTROL_SHUTDOWN = 5, SERVICE_CONTROL_INTERROGATE = 4, ERROR_CALL_NOT_IMPLEMENTED = 120;
+    public const uint WAIT_OBJECT_0 = 0, NO_SESSION = 0xFFFFFFFF;
+
+    public delegate void ServiceMainProc(int argc, nint argv);
+    public delegate int HandlerEx(int control, int eventType, nint eventData, nint context);
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct ServiceTableEntry
+    {
+        [MarshalAs(UnmanagedType.LPWStr)] public string? Name;
+        public ServiceMainProc? Proc;
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct StartupInfo
+    {
+        public int cb;
+        public string? lpReserved, lpDesktop, lpTitle;
+        public int dwX, dwY, dwXSize, dwYSize, dwXCountChars, dwYCountChars, dwFillAttribute, dwFlags;
+        public short wShowWindow, cbReserved2;
+        public nint lpReserved2, hStdInput, hStdOutput, hStdError;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct ProcessInformation { public nint hProcess, hThread; public int dwProcessId, dwThreadId; }
+
+    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    public static extern bool StartServiceCtrlDispatcher(ServiceTableEntry[] table);
+
+    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    public static extern nint RegisterServiceCtrlHandlerEx(string name, HandlerEx handler, nint context);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    public static extern bool SetServiceStatus(nint handle, ref ServiceStatus status);
+
+    [DllImport("kernel32.dll")]
+    public static extern uint WTSGetActiveConsoleSessionId();
+
+    [DllImport("kernel32.dll")]
+    public static extern nint GetCurrentProcess();
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    public static extern bool OpenProcessToken(nint process, uint access, out nint token);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    public static extern bool DuplicateTokenEx(nint token, uint access, nint attributes, int impersonation, int type, out nint duplicate);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    public static extern bool SetTokenInformation(nint token, int infoClass, ref uint info, int length);
+
+    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    public static extern bool CreateProcessAsUser(nint token, string? application, string commandLine, nint processAttributes,
+        nint threadAttributes, bool inherit, uint flags, nint environment, string? directory, ref StartupInfo startup,
+        out ProcessInformation info);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    public static extern uint WaitForSingleObject(nint handle, uint milliseconds);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    public static extern bool TerminateProcess(nint process, uint exitCode);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    public static extern bool CloseHandle(nint handle);
 }
 
 /// <summary>Kabuğun kısayol nesnesi (CLSID_ShellLink); Installer IShellLinkW olarak kullanır.</summary>
