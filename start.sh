@@ -16,12 +16,18 @@ for f in src/bin/Debug/net48/*; do
   cmp -s "$f" "$t" || { cp "$f" "$t.new" && mv -f "$t.new" "$t"; }
 done
 stubs/mono/map out/mono
+# What the server stand-in hands out: the setup packages (see stubs/msiexec) and the updates.
+mkdir -p out/files
+if [ ! -f out/files/host.msi ] || [ -n "$(find out/mono -newer out/files/host.msi -print -quit)" ]; then
+  tar -czf out/files/host.msi -C out/mono . && cp out/files/host.msi out/files/operator.msi
+fi
+export PATH="$PWD/stubs/msiexec:$PATH"
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:99
   pgrep -f "Xvfb :99" >/dev/null || { Xvfb :99 -screen 0 1280x800x24 >/dev/null 2>&1 & sleep 1; }
 fi
 if [ -d stubs/server ] && ! curl -sf "http://127.0.0.1:$port/api/health" >/dev/null; then
-  stubs/server/run "$port" >out/server.log 2>&1 &
+  stubs/server/run "$port" --files "$PWD/out/files" >out/server.log 2>&1 &
   for _ in $(seq 60); do curl -sf "http://127.0.0.1:$port/api/health" >/dev/null && break; sleep 0.5; done
 fi
 settings="${XDG_CONFIG_HOME:-$HOME/.config}/PelroTec/operator.json"
