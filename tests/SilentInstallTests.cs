@@ -41,7 +41,7 @@ public class SilentInstallTests(ServerFixture server)
         var state = Path.Combine(dir, "state");
         try
         {
-            Assert.Equal(Mono ? 1603 & 0xFF : 1603, Run(dir, state, "--install-silent", "TOKEN=yanlış", $"SERVER={server.Url}", "FLAVOR=host"));
+            Assert.Equal(Mono ? 1603 & 0xFF : 1603, Run(dir, state, "--install-silent", "TOKEN=yanlis-kod", $"SERVER={server.Url}", "FLAVOR=host"));
             Assert.Contains(File.ReadLines(Log.FilePath), l => l.Contains("MSI: hesaba eklenemedi (401)"));
 
             Assert.Equal(0, Run(dir, state, "--install-silent", $"TOKEN={ServerFixture.DeployToken}", $"SERVER={server.Url}",
