@@ -119,8 +119,8 @@ internal sealed class MainWindow : Form
         _colleagues.SmallImageList = _photos;
         _colleagues.Visible = false;
         _colleagues.DoubleClick += async (_, _) => await ConnectColleagueAsync();
-        _deleteGroup = UiKit.Outline("Grubu sil", UiKit.Line, UiKit.Danger);
-        _deleteGroup.Click += async (_, _) => await DeleteGroupAsync();
+        _deleteGroup = Act("Grubu sil", DeleteGroupAsync);
+        _deleteGroup.ForeColor = UiKit.Danger;
         var bookBody = new Panel { Dock = DockStyle.Fill };
         bookBody.Controls.Add(_computers);
         bookBody.Controls.Add(_colleagues);

@@ -57,7 +57,7 @@ internal sealed class ComputerDialog : WinForms.Form
             }
         }
 
-        var grid = new WinForms.TableLayoutPanel { Dock = WinForms.DockStyle.Top, ColumnCount = 2, Padding = new(18, 14, 18, 0) };
+        var grid = new WinForms.TableLayoutPanel { Dock = WinForms.DockStyle.Top, ColumnCount = 2, Padding = new(18, 14, 18, 0), AutoSize = true };
         grid.ColumnStyles.Add(new(WinForms.SizeType.Percent, 50));
         grid.ColumnStyles.Add(new(WinForms.SizeType.Percent, 50));
         grid.Controls.Add(Cell("Bağlantı ID", _id), 0, 0);
