@@ -95,6 +95,30 @@ public class ConsentTests(ServerFixture server)
         await viewer.DisposeAsync();
         await host.DisposeAsync();
     }
+
+    [Fact]
+    public async Task An_approved_operator_invites_a_colleague_who_accepts()
+    {
+        var (host, viewer) = await JoinAsync(_ => Task.FromResult(new ConsentAnswer(true, true, true)));
+        var answered = new TaskCompletionSource<(string Name, bool Ok)>();
+        viewer.ColleagueAnswered += (n, ok) => answered.TrySetResult((n, ok));
+        await Ui.Until(() => viewer.State == ViewerState.Connected, "viewer not connected");
+
+        var ayse = (await viewer.ListColleaguesAsync()).Single(c => c.Name == "Ayşe Yılmaz");
+        Assert.Equal("Ayşe Yılmaz", await viewer.InviteColleagueAsync(ayse.Id));
+        using var api = server.Api(await server.SignInAsync(ServerFixture.OperatorEmail, ServerFixture.OperatorPassword));
+        var invite = Assert.Single(await api.ColleagueInvitesAsync());
+        Assert.Equal("Mehmet Kaya", invite.FromName);
+        Assert.Equal("Depo PC", invite.CustomerName);
+        var joined = await api.AnswerColleagueInviteAsync(invite.Id, true);
+        Assert.Equal(("Ayşe Yılmaz", true), await answered.Task);
+
+        await using var second = new ViewerSession(server.Url, joined!, "Ayşe Yılmaz", new ViewerPrefs("auto", 0));
+        await second.StartAsync();
+        Assert.Equal(ViewerState.Connecting, second.State);
+        await viewer.DisposeAsync();
+        await host.DisposeAsync();
+    }
 }
 
 [Collection("server")]

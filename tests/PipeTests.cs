@@ -36,6 +36,8 @@ public class PipeTests(ServerFixture server)
 
             var update = await HostPipe.SendAsync(new HostCommand("checkupdate"), 30000);
             Assert.StartsWith("error:", update!.Result);
+            File.Copy(exe, Path.Combine(ServerFixture.FilesDir, "host.exe"), true);
+            Assert.Equal("uptodate", (await HostPipe.SendAsync(new HostCommand("checkupdate"), 30000))!.Result);
 
             var ui = UiThread.Shared;
             using var client = ui.Run(() => new HostPipeClient(ui.Form));
