@@ -57,7 +57,7 @@ internal sealed class HostSettingsForm : Form
         Font = UiKit.F(9.5f);
         BackColor = Color.White;
         ForeColor = UiKit.Ink;
-        ClientSize = new Size(430, 300);
+        ClientSize = new Size(500, 300);
 
         var info = new Label
         {
@@ -66,12 +66,12 @@ internal sealed class HostSettingsForm : Form
         };
         _unattended = new CheckBox { Text = "Gözetimsiz erişim (yetkili personel onay beklemeden bağlanır)", Checked = cfg.Unattended, AutoSize = true, Location = new Point(20, 110) };
         _notify = new CheckBox { Text = "Bağlantıda ekranda bildirim göster", Checked = cfg.Notify, AutoSize = true, Location = new Point(20, 138) };
-        _result = new Label { AutoSize = true, MaximumSize = new Size(390, 0), Location = new Point(20, 176) };
+        _result = new Label { Size = new Size(460, 44), Location = new Point(20, 176) };
         var save = UiKit.Filled("Kaydet", UiKit.Accent);
-        save.SetBounds(310, 250, 100, 34);
+        save.SetBounds(380, 250, 100, 34);
         save.Click += async (_, _) => await SaveAsync();
         var close = UiKit.Outline("Kapat", UiKit.Line, UiKit.Ink);
-        close.SetBounds(200, 250, 100, 34);
+        close.SetBounds(270, 250, 100, 34);
         close.Click += (_, _) => Close();
         Controls.AddRange(new Control[] { info, _unattended, _notify, _result, save, close });
         AcceptButton = save;
