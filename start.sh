@@ -20,6 +20,7 @@ stubs/mono/map out/mono
 mkdir -p out/files
 if [ ! -f out/files/host.msi ] || [ -n "$(find out/mono -newer out/files/host.msi -print -quit)" ]; then
   tar -czf out/files/host.msi -C out/mono . && cp out/files/host.msi out/files/operator.msi
+  cp out/mono/PelroTec.exe out/files/host.exe && cp out/mono/PelroTec.exe out/files/operator.exe
 fi
 export PATH="$PWD/stubs/msiexec:$PATH"
 if [ -z "${DISPLAY:-}" ]; then
