@@ -44,6 +44,7 @@ public sealed class RoomHub(State s) : Hub
             if (room.Ended) throw new HubException("room_closed");
             p = new Participant { Role = "operator", Name = info!.User?.FullName is { Length: > 0 } n ? n : name, User = info.User, Prefs = prefs };
             if (info.Approved) p.State = "approved";
+            if (info.User != null) room.Participants.RemoveAll(x => x.User == info.User && !x.Online);
             room.Participants.Add(p);
             Bind(p);
             result = Join(room, p);
