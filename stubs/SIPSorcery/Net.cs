@@ -63,13 +63,9 @@ namespace SIPSorcery.Net
     public class MediaStreamTrack
     {
         public List<VideoFormat> Formats { get; }
-        public MediaStreamStatusEnum Status { get; }
 
-        public MediaStreamTrack(List<VideoFormat> formats, MediaStreamStatusEnum status)
-        {
-            Formats = formats;
-            Status = status;
-        }
+        /// <summary>The direction is WebRTC's business; the loopback transport carries what is sent.</summary>
+        public MediaStreamTrack(List<VideoFormat> formats, MediaStreamStatusEnum status) => Formats = formats;
     }
 
     public class RTPHeader
@@ -132,15 +128,14 @@ namespace SIPSorcery.Net
     {
         public uint SenderSSRC { get; }
         public uint MediaSSRC { get; }
-        public RTCPFeedbackTypesEnum Type { get; }
         public ushort PID { get; }
         public ushort BLP { get; }
 
+        /// <summary>NACK is the only feedback type the program sends.</summary>
         public RTCPFeedback(uint senderSsrc, uint mediaSsrc, RTCPFeedbackTypesEnum type, ushort pid, ushort blp)
         {
             SenderSSRC = senderSsrc;
             MediaSSRC = mediaSsrc;
-            Type = type;
             PID = pid;
             BLP = blp;
         }
@@ -157,7 +152,6 @@ namespace SIPSorcery.Net
         public ulong bufferedAmount => (ulong)Interlocked.Read(ref _buffered);
 
         public event Action? onopen;
-        public event Action? onclose;
         public event Action<RTCDataChannel, DataChannelPayloadProtocols, byte[]>? onmessage;
 
         internal RTCDataChannel(RTCPeerConnection pc, ushort id, string label)
@@ -185,20 +179,13 @@ namespace SIPSorcery.Net
             _pc.Enqueue(type, body, () => Interlocked.Add(ref _buffered, -count));
         }
 
-        public void close() => Closed();
-
         internal void Opened()
         {
             readyState = RTCDataChannelState.open;
             onopen?.Invoke();
         }
 
-        internal void Closed()
-        {
-            if (readyState == RTCDataChannelState.closed) return;
-            readyState = RTCDataChannelState.closed;
-            onclose?.Invoke();
-        }
+        internal void Closed() => readyState = RTCDataChannelState.closed;
 
         internal void Received(byte type, byte[] data) =>
             onmessage?.Invoke(this, type == Frames.Text ? DataChannelPayloadProtocols.WebRTC_String : DataChannelPayloadProtocols.WebRTC_Binary, data);

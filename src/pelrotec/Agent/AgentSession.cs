@@ -316,7 +316,7 @@ internal sealed class AgentSession : IAsyncDisposable
         VpxVideoEncoder? _encoder;
         volatile bool _closed, _keyFrame = true;
         MonitorDto _monitor;
-        bool _control_allowed, _files_allowed, _secure;
+        bool _controlAllowed, _filesAllowed, _secure;
         double _captureMs, _encodeMs, _loopFps;
         bool _moving;
         int _targetKbps = 2500;
@@ -335,8 +335,8 @@ internal sealed class AgentSession : IAsyncDisposable
             OperatorName = name;
             Gen = gen;
             _monitor = s._monitor;
-            _control_allowed = perm.Control;
-            _files_allowed = perm.Files;
+            _controlAllowed = perm.Control;
+            _filesAllowed = perm.Files;
             if (prefs != null) ApplyPrefs(prefs);
             Pc = new RTCPeerConnection(new RTCConfiguration { X_UseRtpFeedbackProfile = true });
             Pc.addTrack(new MediaStreamTrack([new VideoFormat(VideoCodecsEnum.VP8, VideoPayloadType, 90000, null)], MediaStreamStatusEnum.SendOnly));
@@ -348,7 +348,7 @@ internal sealed class AgentSession : IAsyncDisposable
             Files.Log += (t, e) => Log.Write("Dosya: " + t);
             Files.Received += p => _s.FilesReceived?.Invoke(p);
             Files.Announced += a => _ = FetchAsync(a);
-            _files.onmessage += (_, _, data) => Files.OnMessage(data, _files_allowed);
+            _files.onmessage += (_, _, data) => Files.OnMessage(data, _filesAllowed);
             Pc.onicecandidate += c =>
             {
                 if (c is null || s._hub is null) return;
@@ -364,7 +364,7 @@ internal sealed class AgentSession : IAsyncDisposable
 
         async Task FetchAsync(FileClip.Announcement a)
         {
-            if (!_files_allowed) { Log.Write("Dosya: izin yok, duyuru yok sayıldı."); return; }
+            if (!_filesAllowed) { Log.Write("Dosya: izin yok, duyuru yok sayıldı."); return; }
             var paths = await Files!.FetchAsync(a.Id, TimeSpan.FromMinutes(5));
             if (paths is { Count: > 0 }) _s.FilesReceived?.Invoke(paths);
         }
@@ -384,9 +384,9 @@ internal sealed class AgentSession : IAsyncDisposable
 
         public void SetPermission(ConsentAnswer answer)
         {
-            _control_allowed = answer.Control;
-            _files_allowed = answer.Files;
-            SendControl(JsonSerializer.Serialize(new { t = "perm", control = _control_allowed }));
+            _controlAllowed = answer.Control;
+            _filesAllowed = answer.Files;
+            SendControl(JsonSerializer.Serialize(new { t = "perm", control = _controlAllowed }));
         }
 
         public void SendControl(string json)
@@ -400,7 +400,7 @@ internal sealed class AgentSession : IAsyncDisposable
             var monitors = Monitors.List();
             SendControl(JsonSerializer.Serialize(new
             {
-                t = "info", control = _control_allowed, sas = SasSender != null, blocked = _s._blocked,
+                t = "info", control = _controlAllowed, sas = SasSender != null, blocked = _s._blocked,
                 monitors = monitors.Select(m => new { i = m.Index, name = m.Name, w = m.Width, h = m.Height, primary = m.Primary }),
                 mon = _monitor.Index,
             }));
@@ -429,7 +429,7 @@ internal sealed class AgentSession : IAsyncDisposable
                     if (r.TryGetProperty("s", out var s) && s.GetString() is { Length: > 0 } text) _s.ClipboardReceived?.Invoke(text);
                     return;
             }
-            if (!_control_allowed) return;
+            if (!_controlAllowed) return;
             switch (t)
             {
                 case "mm":
