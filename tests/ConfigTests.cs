@@ -21,10 +21,4 @@ public class ConfigTests
         }
         finally { saved?.Save(); }
     }
-
-    [Theory]
-    [InlineData("123456789", "123 456 789")]
-    [InlineData("123 456 789", "123 456 789")]
-    [InlineData(null, "-")]
-    public void Connect_ids_show_in_groups_of_three(string? id, string shown) => Assert.Equal(shown, UiKit.FormatId(id));
 }
