@@ -16,9 +16,8 @@ static class Compat
     {
         public static long TickCount64 => Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
 
-        public static string? ProcessPath => _processPath ??= IsMono
-            ? System.Reflection.Assembly.GetEntryAssembly()?.Location
-            : Process.GetCurrentProcess().MainModule?.FileName;
+        public static string? ProcessPath => _processPath ??=
+            (IsMono ? System.Reflection.Assembly.GetEntryAssembly()?.Location : null) ?? Process.GetCurrentProcess().MainModule?.FileName;
     }
 
     extension(ObjectDisposedException)

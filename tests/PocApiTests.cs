@@ -99,4 +99,47 @@ public class PocApiTests(ServerFixture server)
         Assert.Equal(group.Name, first.GroupName);
         Assert.Contains((await api.BookAsync()).Computers, c => c.ConnectId == first.ConnectId);
     }
+
+    [Fact]
+    public async Task Profile_photo_and_this_computer_reach_colleagues()
+    {
+        using var me = server.Api(await server.SignInAsync());
+        await me.UpdateMeAsync("Mehmet Kaya", "Saha Teknisyeni");
+        var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
+        await me.SetPhotoAsync(png);
+        await me.SetMyDeviceAsync("555666777");
+        var profile = await me.MeAsync();
+        Assert.Equal("Saha Teknisyeni", profile.Title);
+        Assert.True(profile.HasPhoto);
+        Assert.Equal(png, await me.PhotoAsync());
+        Assert.Equal("validation_error", (await Assert.ThrowsAsync<PocApiException>(() => me.UpdateMeAsync(" ", ""))).Code);
+
+        using var colleague = server.Api(await server.SignInAsync(ServerFixture.OperatorEmail, ServerFixture.OperatorPassword));
+        var users = new List<UserItem>();
+        await colleague.BookAsync(users);
+        var mehmet = users.Single(u => u.FullName == "Mehmet Kaya");
+        Assert.Equal("555666777", mehmet.ConnectId);
+        Assert.True(mehmet.Online);
+        Assert.Equal(png, await colleague.UserPhotoAsync(mehmet.Id));
+        await me.SetPhotoAsync(null);
+        Assert.Null(await colleague.UserPhotoAsync(mehmet.Id));
+    }
+
+    [Fact]
+    public async Task An_operator_update_is_taken_only_when_its_hash_matches_the_server()
+    {
+        var served = Path.Combine(ServerFixture.FilesDir, "operator.exe");
+        File.WriteAllText(served, "yeni sürüm " + Guid.NewGuid());
+        var token = await server.SignInAsync();
+        var latest = await PelroTec.Operator.Servis.AppUpdate.CheckAsync(server.Url);
+        Assert.NotNull(latest);
+        var file = await PelroTec.Operator.Servis.AppUpdate.DownloadAsync(server.Url, token, latest!, new Progress<int>());
+        Assert.Equal(File.ReadAllBytes(served), File.ReadAllBytes(file));
+
+        File.WriteAllText(served, "başka bir dosya");
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            PelroTec.Operator.Servis.AppUpdate.DownloadAsync(server.Url, token, latest!, new Progress<int>()));
+        Assert.Contains("doğrulanamadı", refused.Message);
+        Assert.False(File.Exists(file));
+    }
 }
