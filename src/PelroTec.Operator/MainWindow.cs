@@ -286,17 +286,12 @@ internal sealed class MainWindow : Form
                 foreach (var i in invites)
                     _invites.Items.Add(new ListViewItem(new[] { i.FromName + (i.FromTitle.Length > 0 ? " · " + i.FromTitle : ""), i.CustomerName, i.ExpiresAt.LocalDateTime.ToString("HH:mm:ss") }));
                 _invitesPage.Text = invites.Count > 0 ? $"Ekip davetleri ({invites.Count})" : "Ekip davetleri";
-                if (invites.Count > 0) { _status.Text = $"{invites[0].FromName} sizi {invites[0].CustomerName} oturumuna davet ediyor."; FlashIfHidden(); }
+                if (invites.Count > 0) _status.Text = $"{invites[0].FromName} sizi {invites[0].CustomerName} oturumuna davet ediyor.";
             }
             if (_tabs.SelectedTab == _bookPage) await RefreshBookAsync();
         }
         catch (Exception ex) { await HandleAsync(ex); }
         finally { _polling = false; }
-    }
-
-    void FlashIfHidden()
-    {
-        if (!Visible && CloseToTray) SessionHost.ShowMain?.Invoke();
     }
 
     async Task RefreshRequestsAsync()
@@ -698,7 +693,7 @@ internal sealed class MainWindow : Form
         _poll.Stop();
         foreach (TabPage p in _tabs.TabPages) if (p.Tag is SessionView v) _ = v.LeaveAsync();
         try { _host.StopAsync().Wait(3000); } catch { }
-        if (SessionHost.ShowMain != null) SessionHost.ShowMain = null;
+        SessionHost.ShowMain = null;
     }
 
     protected override void Dispose(bool disposing)
