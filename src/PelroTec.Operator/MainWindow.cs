@@ -129,7 +129,7 @@ internal sealed class MainWindow : Form
         _bookPage.Controls.Add(Bar(
             Act("Bağlan", async () => { if (_colleagues.Visible) await ConnectColleagueAsync(); else await ConnectComputerAsync(); }, true),
             Act("Bilgisayar ekle", async () => await EditComputerAsync(null)),
-            Act("Düzenle", async () => await EditComputerAsync(Selected(_computers, _bookComputers))),
+            Act("Düzenle", async () => { if (SelectedComputer is { } c) await EditComputerAsync(c); else _status.Text = "Bir bilgisayar seçin."; }),
             Act("Sil", async () => await DeleteComputerAsync()),
             Act("Grup ekle", async () => await AddGroupAsync()),
             Act("Grubu yeniden adlandır", async () => await RenameGroupAsync()),
@@ -393,9 +393,10 @@ internal sealed class MainWindow : Form
 
     Guid? SelectedGroup => _groups.SelectedNode?.Tag is Guid g ? g : null;
 
+    ComputerItem? SelectedComputer => _computers.Visible && _computers.SelectedItems.Count > 0 ? _computers.SelectedItems[0].Tag as ComputerItem : null;
+
     async Task EditComputerAsync(ComputerItem? existing)
     {
-        if (_colleagues.Visible && existing == null && _computers.SelectedItems.Count == 0) _groups.SelectedNode = _groups.Nodes[0];
         using var dlg = new ComputerDialog(existing == null ? "Bilgisayar ekle" : "Bilgisayarı düzenle", _bookGroups, existing, SelectedGroup);
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         try
@@ -409,7 +410,7 @@ internal sealed class MainWindow : Form
 
     async Task DeleteComputerAsync()
     {
-        if (_computers.SelectedItems.Count == 0 || _computers.SelectedItems[0].Tag is not ComputerItem c) { _status.Text = "Bir bilgisayar seçin."; return; }
+        if (SelectedComputer is not { } c) { _status.Text = "Bir bilgisayar seçin."; return; }
         if (MessageBox.Show(this, $"{(c.Alias.Length > 0 ? c.Alias : UiKit.FormatId(c.ConnectId))} adres defterinden silinsin mi?", "Bilgisayarı sil",
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
         try { await _api.DeleteComputerAsync(c.Id); await RefreshBookAsync(); }
@@ -443,7 +444,7 @@ internal sealed class MainWindow : Form
 
     async Task ConnectComputerAsync()
     {
-        if (_computers.SelectedItems.Count == 0 || _computers.SelectedItems[0].Tag is not ComputerItem c) { _status.Text = "Bir bilgisayar seçin."; return; }
+        if (SelectedComputer is not { } c) { _status.Text = "Bir bilgisayar seçin."; return; }
         string? password = null;
         try { if (c.HasPassword) password = await _api.ComputerPasswordAsync(c.Id); }
         catch (Exception ex) { await HandleAsync(ex); return; }
