@@ -241,7 +241,6 @@ app.MapPost("/poc/requests/{id}/assign", async (HttpContext c, string id) =>
     lock (s.Gate)
     {
         var r = RequestOf(id);
-        if (r.Closed()) throw new ApiError("room_closed");
         r.AssignedTo = Str(b, "operatorName");
         r.Status = "assigned";
     }
@@ -255,7 +254,6 @@ app.MapPost("/poc/requests/{id}/connect", async (HttpContext c, string id) =>
     lock (s.Gate)
     {
         var r = RequestOf(id);
-        if (r.Closed()) throw new ApiError("room_closed");
         var device = r.Seed.ConnectId is { } cid ? s.Devices.FirstOrDefault(d => d.ConnectId == cid && d.Room is { Ended: false }) : null;
         var room = device?.Room ?? (r.Room is { Ended: false } open ? open : null);
         if (room == null) { room = new Room { Request = r }; s.Rooms.Add(room); }
@@ -388,8 +386,3 @@ app.MapGet("/d/setup/{flavor:regex(^(operator|host)$)}.msi", (string flavor) =>
     Results.File(Served(flavor + ".msi") ?? throw new ApiError("not_found", 404), "application/x-msi"));
 
 app.Run();
-
-static class RequestState
-{
-    public static bool Closed(this Request r) => r.Status == "closed";
-}
