@@ -66,6 +66,25 @@ static class Compat
         };
     }
 
+    /// <summary>Mono's WinForms marks the formats it put on the X clipboard itself as serialized objects and then
+    /// reads another program's text in them with BinaryFormatter, which throws: before a read they are plain.</summary>
+    public static void PlainClipboardFormats()
+    {
+        if (!IsMono) return;
+        var serialized = typeof(DataFormats.Format).GetField("is_serializable", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        foreach (var name in new[] { DataFormats.Text, DataFormats.UnicodeText, typeof(string).FullName, DataFormats.FileDrop })
+            serialized?.SetValue(DataFormats.GetFormat(name), false);
+    }
+
+    /// <summary>Under Mono, files copied in Linux file managers come as a text/uri-list, which Mono's WinForms reads
+    /// as text: their paths, or null when the text is not such a list.</summary>
+    public static List<string>? UriListFiles(string? text)
+    {
+        var lines = (text ?? "").Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Where(l => !l.StartsWith("#")).ToList();
+        return IsMono && lines.Count > 0 && lines.All(l => l.StartsWith("file://", StringComparison.Ordinal))
+            ? lines.Select(l => new Uri(l).LocalPath).ToList() : null;
+    }
+
     [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
     static extern nint SendMessage(nint hwnd, int msg, nint wParam, string lParam);
 }

@@ -119,6 +119,70 @@ public class ConsentTests(ServerFixture server)
         await viewer.DisposeAsync();
         await host.DisposeAsync();
     }
+    [Fact]
+    public async Task An_approved_operator_locks_and_unlocks_the_customers_keyboard_and_mouse()
+    {
+        var (host, viewer) = await JoinAsync(_ => Task.FromResult(new ConsentAnswer(true, true, true)));
+        var locked = new List<bool>();
+        host.InputBlockChanged += (on, _) => locked.Add(on);
+        await Ui.Until(() => viewer.State == ViewerState.Connected && viewer.CustomerControl == true, "viewer not connected");
+        viewer.SendControl("{\"t\":\"block\",\"on\":true}");
+        await Ui.Until(() => viewer.RemoteInputBlocked, "input not locked");
+        viewer.SendControl("{\"t\":\"block\",\"on\":false}");
+        await Ui.Until(() => !viewer.RemoteInputBlocked && locked.Count == 2, "input not unlocked");
+        Assert.Equal([true, false], locked);
+        await viewer.DisposeAsync();
+        await host.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task Ending_support_for_everyone_ends_the_customer_and_the_ending_operator()
+    {
+        var (host, viewer) = await JoinAsync(_ => Task.FromResult(new ConsentAnswer(true, true, true)));
+        string? ended = null;
+        host.Ended += reason => ended = reason;
+        await Ui.Until(() => viewer.State == ViewerState.Connected, "viewer not connected");
+        await viewer.EndRoomAsync();
+        await Ui.Until(() => viewer.State == ViewerState.Ended && ended != null, "not ended: viewer " + viewer.State + ", host " + ended);
+        await viewer.DisposeAsync();
+        await host.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task Files_the_customer_copies_are_pasted_on_the_operators_side()
+    {
+        var paste = Path.Combine(Path.GetTempPath(), "pelrotec-paste-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("WINSTUB_PASTE", paste);
+        var (host, viewer) = await JoinAsync(_ => Task.FromResult(new ConsentAnswer(true, true, true)));
+        await Ui.Until(() => viewer.State == ViewerState.Connected && viewer.CustomerControl == true, "viewer not connected");
+        var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pelrotec-copy-" + Guid.NewGuid().ToString("N"))).FullName;
+        File.WriteAllText(Path.Combine(dir, "rapor.txt"), "rapor 7");
+        File.WriteAllText(Path.Combine(dir, "not ş.txt"), "not 8");
+        host.SendFiles([Path.Combine(dir, "rapor.txt"), Path.Combine(dir, "not ş.txt")]);
+        string Read(string name) => File.Exists(Path.Combine(paste, name)) ? File.ReadAllText(Path.Combine(paste, name)) : "";
+        await Ui.Until(() => Read("rapor.txt") == "rapor 7" && Read("not ş.txt") == "not 8", "files not pasted in " + paste);
+        await viewer.DisposeAsync();
+        await host.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task A_support_request_that_names_its_computer_asks_that_customer()
+    {
+        var host = await AgentSession.CreateHostAsync(server.Url, "Kasa PC", HostConfig.NewKey(), PelroTec.InputHelper.Monitors.List()[0], "");
+        var asked = new TaskCompletionSource<ConsentRequest>();
+        host.ConsentHandler = r => { asked.TrySetResult(r); return Task.FromResult(new ConsentAnswer(true, true, true)); };
+        await host.StartAsync();
+        using var api = server.Api(await server.SignInAsync());
+        var request = (await api.ListAsync()).Single(r => r.No == "1001");
+        Assert.Equal((host.ConnectId, true), (request.ConnectId, request.CustomerOnline));
+
+        var connect = await api.ConnectAsync(request.Id, "Mehmet Kaya");
+        await using var viewer = new ViewerSession(server.Url, connect.Invite, "Mehmet Kaya", new ViewerPrefs("auto", 0));
+        await viewer.StartAsync();
+        Assert.True(await Task.WhenAny(asked.Task, Task.Delay(15000)) == asked.Task, "the customer was not asked");
+        await Ui.Until(() => viewer.State == ViewerState.Connected, "viewer not connected: " + viewer.State);
+        await host.DisposeAsync();
+    }
 }
 
 [Collection("server")]

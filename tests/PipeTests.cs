@@ -12,7 +12,7 @@ public class PipeTests(ServerFixture server)
     [Fact]
     public async Task The_agent_answers_status_rotate_reload_pause_and_update_check()
     {
-        var saved = HostConfig.Load();
+        using var kept = new KeptHostConfig();
         new HostConfig { Server = server.Url.ToString(), Name = "Boru PC", Unattended = false }.Save();
         var exe = Path.Combine(AppContext.BaseDirectory, "PelroTec.exe");
         using var agent = Process.Start(new ProcessStartInfo(Type.GetType("Mono.Runtime") != null ? "mono" : exe,
@@ -54,7 +54,6 @@ public class PipeTests(ServerFixture server)
         {
             agent.Kill();
             agent.WaitForExit(5000);
-            if (saved != null) saved.Save();
         }
         Assert.Null(await HostPipe.SendAsync(new HostCommand("status"), 1000));
     }

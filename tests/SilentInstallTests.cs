@@ -36,7 +36,7 @@ public class SilentInstallTests(ServerFixture server)
     [Fact]
     public async Task A_deploy_token_enrolls_installs_and_uninstall_removes_it()
     {
-        var saved = HostConfig.Load();
+        using var kept = new KeptHostConfig();
         var dir = CopyProgram();
         var state = Path.Combine(dir, "state");
         try
@@ -64,7 +64,6 @@ public class SilentInstallTests(ServerFixture server)
         }
         finally
         {
-            saved?.Save();
             try { Directory.Delete(dir, true); } catch { }
         }
     }

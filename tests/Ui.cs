@@ -1,3 +1,5 @@
+using PelroTec.Operator;
+
 namespace PelroTec.Tests;
 
 /// <summary>Runs a hidden form's message loop on its own thread, as the agent and the tray do. One for all
@@ -33,5 +35,19 @@ static class Ui
     {
         for (var t = 0; t < ms && !done(); t += 50) await Task.Delay(50);
         Assert.True(done(), what);
+    }
+}
+
+/// <summary>The machine's host.json as it was before a test, put back (or removed) after it.</summary>
+sealed class KeptHostConfig : IDisposable
+{
+    static readonly string FilePath = Path.Combine(HostConfig.Dir, "host.json");
+    readonly byte[]? _saved = File.Exists(FilePath) ? File.ReadAllBytes(FilePath) : null;
+
+    public void Dispose()
+    {
+        if (_saved == null) { File.Delete(FilePath); return; }
+        Directory.CreateDirectory(HostConfig.Dir);
+        File.WriteAllBytes(FilePath, _saved);
     }
 }

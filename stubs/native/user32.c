@@ -102,8 +102,9 @@ unsigned SendInput(unsigned count, INPUT *inputs, int size) {
     return count;
 }
 
-/* Nothing on this screen can take the keyboard and mouse away from XTest: blocking is not possible. */
-int BlockInput(int block) { return 0; }
+/* Xvfb has no keyboard or mouse of its own to block: the lock succeeds and keeps the state it was given. */
+static int input_blocked;
+int BlockInput(int block) { input_blocked = block != 0; return 1; }
 
 void *OpenInputDesktop(uint32_t flags, int inherit, uint32_t access) { return (void *)1; }
 int SetThreadDesktop(void *desk) { return 1; }

@@ -226,12 +226,16 @@ app.MapGet("/poc/requests", (HttpContext c) =>
     lock (s.Gate)
         return Results.Ok(s.Requests.Where(r => !me.HiddenRequests.Contains(r.Id)).Select(r => new
         {
-            id = r.Id, no = r.Seed.No, connectId = r.Seed.ConnectId ?? "", fullName = r.Seed.FullName, subject = r.Seed.Subject,
+            id = r.Id, no = r.Seed.No, connectId = ConnectIdOf(r) ?? "", fullName = r.Seed.FullName, subject = r.Seed.Subject,
             fields = r.Seed.Fields.Select(f => new { label = f.Label, value = f.Value }), group = r.Seed.Group,
-            createdAt = r.CreatedAt, status = r.Status, customerOnline = r.Seed.ConnectId != null && s.DeviceOnline(r.Seed.ConnectId),
+            createdAt = r.CreatedAt, status = r.Status, customerOnline = ConnectIdOf(r) is { } cid && s.DeviceOnline(cid),
             assignedTo = r.AssignedTo, operatorCount = OperatorCount(r.Room),
         }));
 });
+
+// A seed request names its computer by Connect ID, or by the name its agent registers with (host.json's "name").
+string? ConnectIdOf(Request r) => r.Seed.ConnectId ?? s.Devices.FirstOrDefault(d => r.Seed.Computer != null
+    && d.Room is { Ended: false, Customer: { Online: true } c } && c.Name == r.Seed.Computer)?.ConnectId;
 
 Request RequestOf(string id) => s.Requests.FirstOrDefault(r => r.Id == id) ?? throw new ApiError("not_found", 404);
 
@@ -254,7 +258,7 @@ app.MapPost("/poc/requests/{id}/connect", async (HttpContext c, string id) =>
     lock (s.Gate)
     {
         var r = RequestOf(id);
-        var device = r.Seed.ConnectId is { } cid ? s.Devices.FirstOrDefault(d => d.ConnectId == cid && d.Room is { Ended: false }) : null;
+        var device = ConnectIdOf(r) is { } cid ? s.Devices.FirstOrDefault(d => d.ConnectId == cid && d.Room is { Ended: false }) : null;
         var room = device?.Room ?? (r.Room is { Ended: false } open ? open : null);
         if (room == null) { room = new Room { Request = r }; s.Rooms.Add(room); }
         r.Room = room;

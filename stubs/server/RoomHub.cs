@@ -155,7 +155,7 @@ public sealed class RoomHub(State s) : Hub
             if (Me.State != "approved") throw new HubException("forbidden");
             room.Ended = true;
         }
-        await ToRoom(room, "RoomEnded", [Me.Name], Me);
+        await ToRoom(room, "RoomEnded", [Me.Name]);
     }
 
     // ---- the customer's agent ----

@@ -53,6 +53,7 @@ public sealed class SeedRequest
     public string Subject { get; set; } = "";
     public string Group { get; set; } = "";
     public string? ConnectId { get; set; }
+    public string? Computer { get; set; }
     public List<Field> Fields { get; set; } = new();
 }
 

@@ -178,13 +178,19 @@ internal sealed class ClipboardWatcher : IDisposable
 
     public static string? ReadText()
     {
-        try { return Clipboard.ContainsText() ? Clipboard.GetText() is { Length: > 0 } t ? t : null : null; }
+        Compat.PlainClipboardFormats();
+        try { return Clipboard.ContainsText() ? Clipboard.GetText() is { Length: > 0 } t && Compat.UriListFiles(t) is null ? t : null : null; }
         catch { return null; }
     }
 
     public static IReadOnlyList<string> ReadFiles()
     {
-        try { return Clipboard.ContainsFileDropList() ? Clipboard.GetFileDropList().Cast<string>().ToList() : Array.Empty<string>(); }
+        Compat.PlainClipboardFormats();
+        try
+        {
+            if (Compat.IsMono) return Compat.UriListFiles(Clipboard.ContainsText() ? Clipboard.GetText() : null) ?? [];
+            return Clipboard.ContainsFileDropList() ? Clipboard.GetFileDropList().Cast<string>().ToList() : Array.Empty<string>();
+        }
         catch { return Array.Empty<string>(); }
     }
 

@@ -72,6 +72,13 @@ internal sealed class AgentApp : ApplicationContext
                 try { _cfg.Save(); } catch { }
             }
         };
+        HostWindow? window = null;
+        SessionHost.ShowMain = () =>
+        {
+            if (window == null || window.IsDisposed) window = new HostWindow(_host);
+            window.Show();
+            window.Activate();
+        };
         _pipe = new HostPipeServer(HandleAsync);
         Log.Write($"Ajan başladı: {cfg.Name}, oturum masaüstü {PelroTec.Agent.DesktopSwitch.InputDesktopName() ?? "?"}");
         _ = _host.OpenAsync();

@@ -17,7 +17,7 @@ public static class VirtualFileClipboard
     /// fonksiyon (open) verilir</summary>
     public static void Offer(IReadOnlyList<FileClip.Item> items, Func<int, long, RemoteFile> open, Action<string, bool> log) {
         Ensure();
-        _invoker!.BeginInvoke(() => {
+        System.Action offer = () => {
             try {
                 _current = new VirtualDataObject(items, open, log);
                 var rc = OleSetClipboard(_current);
@@ -27,7 +27,13 @@ public static class VirtualFileClipboard
             } catch (System.Exception ex) {
                 log?.Invoke("Pano ayarlanamadı: " + ex.Message, true);
             }
-        });
+        };
+        // Mono'da tüm WinForms iş parçacıkları tek X bağlantısını paylaşır; ikinci mesaj döngüsü ilkinin olaylarını alır.
+        if (Compat.IsMono) {
+            Task.Run(offer);
+        } else {
+            _invoker!.BeginInvoke(offer);
+        }
     }
 
     private static System.Threading.Thread? _thread;
@@ -35,7 +41,7 @@ public static class VirtualFileClipboard
 
     private static void Ensure()
     {
-        if (_thread is not null) {
+        if (_thread is not null || Compat.IsMono) {
             return;
         }
         using var ready = new System.Threading.ManualResetEventSlim();
