@@ -23,9 +23,12 @@ if [ ! -f out/files/host.msi ] || [ -n "$(find out/mono -newer out/files/host.ms
   cp out/mono/PelroTec.exe out/files/host.exe && cp out/mono/PelroTec.exe out/files/operator.exe
 fi
 export PATH="$PWD/stubs/msiexec:$PATH"
+# Turkish letters: Mono's WinForms needs a UTF-8 locale, and reads the keyboard map once at its start, so
+# the Xvfb started here gets the Turkish layout first (-noreset keeps it when setxkbmap disconnects).
+[ "$(locale charmap 2>/dev/null)" = UTF-8 ] || export LC_ALL=C.UTF-8
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:99
-  pgrep -f "Xvfb :99" >/dev/null || { Xvfb :99 -screen 0 1280x800x24 >/dev/null 2>&1 & sleep 1; }
+  pgrep -f "Xvfb :99" >/dev/null || { Xvfb :99 -noreset -screen 0 1280x800x24 >/dev/null 2>&1 & sleep 1; setxkbmap tr || true; }
 fi
 if [ -d stubs/server ] && ! curl -sf "http://127.0.0.1:$port/api/health" >/dev/null; then
   stubs/server/run "$port" --files "$PWD/out/files" >out/server.log 2>&1 &

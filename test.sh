@@ -10,6 +10,8 @@ out=tests/bin/Debug/net48
 stubs/mono/map "$out"
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 log=$(mktemp)
+# The operator settings the tests write go to a folder of their own.
+export XDG_CONFIG_HOME=$(mktemp -d)
 if [ -z "${DISPLAY:-}" ]; then
   # A display of its own: the first number that no X server holds.
   for n in $(seq 90 150); do [ -e "/tmp/.X$n-lock" ] || [ -e "/tmp/.X11-unix/X$n" ] || break; done

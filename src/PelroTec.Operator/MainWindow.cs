@@ -13,7 +13,7 @@ internal sealed class MainWindow : Form
 
     readonly OperatorSettings _settings = OperatorSettings.Load();
     readonly PocApi _api = new();
-    readonly HostService _host;
+    readonly IHostInfo _host;
     readonly System.Windows.Forms.Timer _poll = new() { Interval = 5000 };
     readonly TabControl _tabs;
     readonly TabPage _requestsPage, _bookPage, _invitesPage;
@@ -146,7 +146,9 @@ internal sealed class MainWindow : Form
         Controls.Add(_status);
         Controls.Add(head);
 
-        _host = new HostService(this, _settings, () => _api.Server, () => _api.LoggedIn ? _api.Token : null);
+        // Servisiyle kurulu kopyada bu bilgisayar servisin ajanıdır (borudan); kurulu değilse süreç içinde açılır.
+        _host = Product.ServiceRegistered ? new HostPipeClient(this)
+            : new HostService(this, _settings, () => _api.Server, () => _api.LoggedIn ? _api.Token : null);
         _host.Changed += ShowMyComputer;
         SessionHost.ShowMain = () => { Show(); if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal; Activate(); };
         _poll.Tick += async (_, _) => await PollAsync();
@@ -202,7 +204,7 @@ internal sealed class MainWindow : Form
         ShowMe();
         _deviceSent = null;
         ShowMyComputer();
-        _ = _host.OpenAsync();
+        _ = (_host as HostService)?.OpenAsync();
         _poll.Start();
         await PollAsync();
         await RefreshBookAsync();
@@ -279,7 +281,7 @@ internal sealed class MainWindow : Form
         {
             await RefreshRequestsAsync();
             var invites = await _api.ColleagueInvitesAsync();
-            if (invites.Select(i => i.Id).SequenceEqual(_inviteList.Select(i => i.Id)) == false)
+            if (invites.Select(i => i.Id).SequenceEqual(_inviteList.Select(i => i.Id)) == false || _invites.Items.Count != invites.Count)
             {
                 _inviteList = invites;
                 _invites.Items.Clear();
@@ -657,14 +659,14 @@ internal sealed class MainWindow : Form
         using var dlg = new ProfileForm(_settings);
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         var photo = OperatorSettings.LoadPhoto();
-        _avatar.Picture = photo;
+        if (dlg.PhotoChanged) _avatar.Picture = photo;
         ShowMe();
         try
         {
             await _api.UpdateMeAsync(_settings.Name, _settings.Title);
             byte[]? png = null;
             if (photo != null) { using var ms = new MemoryStream(); photo.Save(ms, System.Drawing.Imaging.ImageFormat.Png); png = ms.ToArray(); }
-            await _api.SetPhotoAsync(png);
+            if (dlg.PhotoChanged) await _api.SetPhotoAsync(png);
             _status.Text = "Profil kaydedildi.";
         }
         catch (Exception ex) { await HandleAsync(ex); }
@@ -693,7 +695,8 @@ internal sealed class MainWindow : Form
         if (CloseToTray && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); return; }
         _poll.Stop();
         foreach (TabPage p in _tabs.TabPages) if (p.Tag is SessionView v) _ = v.LeaveAsync();
-        try { _host.StopAsync().Wait(3000); } catch { }
+        try { (_host as HostService)?.StopAsync().Wait(3000); } catch { }
+        (_host as HostPipeClient)?.Dispose();
         SessionHost.ShowMain = null;
     }
 

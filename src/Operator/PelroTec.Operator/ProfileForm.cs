@@ -15,6 +15,9 @@ sealed class ProfileForm : Form
     private string? _newPhoto;
     private bool _removePhoto;
 
+    /// <summary>Resim seçildi ya da kaldırıldı.</summary>
+    public bool PhotoChanged => _newPhoto != null || _removePhoto;
+
     public ProfileForm(OperatorSettings settings)
     {
         _settings = settings;

@@ -1,0 +1,100 @@
+using System.Diagnostics;
+using PelroTec.Agent;
+using PelroTec.Operator;
+using PelroTec.Operator.Servis;
+
+namespace PelroTec.Tests;
+
+/// <summary>The operator's main window, signed in from its settings as the program starts it (test.sh gives the
+/// tests a settings folder of their own).</summary>
+[Collection("server")]
+public class MainWindowTests(ServerFixture server)
+{
+    static readonly UiThread Shared = UiThread.Shared;
+
+    async Task<MainWindow> OpenAsync(string email, string password)
+    {
+        var settings = OperatorSettings.Load();
+        settings.Server = server.Url.ToString();
+        settings.SetToken(await server.SignInAsync(email, password));
+        settings.Save();
+        var w = Shared.Run(() => { var f = new MainWindow(); f.Show(); return f; });
+        await Ui.Until(() => Shared.Run(() => Find<Label>(w, l => l.Text.StartsWith("Bu bilgisayar  ID")) != null), "this computer not shown");
+        return w;
+    }
+
+    static void Close(MainWindow w) => Shared.Run(() => { w.Close(); w.Dispose(); return 0; });
+
+    static T? Find<T>(Control root, Func<T, bool> match) where T : Control =>
+        root.Controls.Cast<Control>().Select(c => c is T t && match(t) ? t : Find(c, match)).FirstOrDefault(c => c != null);
+
+    [Fact]
+    public async Task An_installed_copy_shows_the_services_agent_as_this_computer()
+    {
+        using var kept = new KeptHostConfig();
+        new HostConfig { Server = server.Url.ToString(), Name = "Servis PC" }.Save();
+        var state = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pelrotec-state-" + Guid.NewGuid().ToString("N"))).FullName;
+        Directory.CreateDirectory(Path.Combine(state, "services"));
+        File.WriteAllText(Path.Combine(state, "services", "PelroTec"), "PelroTec.exe --service\n0\n");
+        var exe = Path.Combine(AppContext.BaseDirectory, "PelroTec.exe");
+        using var agent = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --agent") { UseShellExecute = false })!;
+        Environment.SetEnvironmentVariable("WINSTUB_STATE", state);
+        try
+        {
+            HostStatus? s = null;
+            await Ui.Until(() => (s = HostPipe.SendAsync(new HostCommand("status"), 2000).Result) is { Ready: true }, "agent not ready", 30000);
+            var w = await OpenAsync(ServerFixture.OperatorEmail, ServerFixture.OperatorPassword);
+            var shown = Shared.Run(() => Find<Label>(w, l => l.Text.StartsWith("Bu bilgisayar"))!.Text);
+            Assert.Equal($"Bu bilgisayar  ID {UiKit.FormatId(s!.ConnectId)}   Parola {s.Password}", shown);
+            Close(w);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("WINSTUB_STATE", null);
+            agent.Kill();
+            agent.WaitForExit(5000);
+        }
+    }
+
+    [Fact]
+    public async Task An_answered_colleague_invite_leaves_the_list_at_once()
+    {
+        var host = await AgentSession.CreateHostAsync(server.Url, "Davet PC", HostConfig.NewKey(), PelroTec.InputHelper.Monitors.List()[0], "");
+        host.ConsentHandler = _ => Task.FromResult(new ConsentAnswer(true, true, true));
+        await host.StartAsync();
+        using var api = server.Api(await server.SignInAsync());
+        var connect = await api.ConnectByIdAsync(host.ConnectId!, "Mehmet Kaya", host.Password);
+        await using var viewer = new ViewerSession(server.Url, connect.Invite, "Mehmet Kaya", new ViewerPrefs("auto", 0));
+        await viewer.StartAsync();
+        await Ui.Until(() => viewer.State == ViewerState.Connected, "viewer not connected");
+        await viewer.InviteColleagueAsync((await viewer.ListColleaguesAsync()).Single(c => c.Name == "Ayşe Yılmaz").Id);
+
+        var w = await OpenAsync(ServerFixture.OperatorEmail, ServerFixture.OperatorPassword);
+        var page = Shared.Run(() => Find<TabPage>(w, p => p.Text.StartsWith("Ekip davetleri"))!);
+        var list = Shared.Run(() => Find<ListView>(page, _ => true)!);
+        await Ui.Until(() => Shared.Run(() => page.Text) == "Ekip davetleri (1)", "invite not listed");
+        Shared.Run(() => { ((TabControl)page.Parent).SelectedTab = page; list.Items[0].Selected = true; Find<Button>(page, b => b.Text == "Reddet")!.PerformClick(); return 0; });
+        await Ui.Until(() => Shared.Run(() => page.Text == "Ekip davetleri" && list.Items.Count == 0), "answered invite still listed", 4000);
+        Close(w);
+        await host.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task Saving_a_new_title_keeps_the_photo_set_elsewhere()
+    {
+        OperatorSettings.DeletePhoto();
+        using var api = server.Api(await server.SignInAsync(ServerFixture.OperatorEmail, ServerFixture.OperatorPassword));
+        using (var bmp = new Bitmap(8, 8)) using (var ms = new MemoryStream()) { bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png); await api.SetPhotoAsync(ms.ToArray()); }
+        var w = await OpenAsync(ServerFixture.OperatorEmail, ServerFixture.OperatorPassword);
+        var edit = typeof(MainWindow).GetMethod("EditProfileAsync", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+        Shared.Form.BeginInvoke(new Action(() => edit.Invoke(w, null)));
+        ProfileForm? dlg = null;
+        await Ui.Until(() => (dlg = Shared.Run(() => Application.OpenForms.OfType<ProfileForm>().FirstOrDefault())) != null, "profile dialog not open");
+        Shared.Run(() => { Find<TextBox>(dlg!, t => t.Text == "Destek Uzmanı")!.Text = "Kıdemli Destek Uzmanı"; dlg!.AcceptButton.PerformClick(); return 0; });
+        await Ui.Until(() => api.MeAsync().Result.Title == "Kıdemli Destek Uzmanı", "title not saved");
+        await Task.Delay(500);
+        Assert.NotNull(await api.PhotoAsync());
+        await api.UpdateMeAsync("Ayşe Yılmaz", "Destek Uzmanı");
+        Close(w);
+    }
+}
