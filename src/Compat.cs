@@ -111,3 +111,62 @@ static unsafe class NativeMemory
 
     public static void Free(void* ptr) => System.Runtime.InteropServices.Marshal.FreeHGlobal((nint)ptr);
 }
+
+/// <summary>Under Mono, named mutexes and events stay inside one process (Windows shares them between processes):
+/// there a name is a Unix socket in Linux's abstract namespace, which crosses processes and goes with its process.
+/// On Windows these change nothing.</summary>
+static class NamedObjects
+{
+    static readonly List<System.Net.Sockets.Socket> Held = new();
+
+    /// <summary>A named Mutex's "createdNew" across processes: false when another process holds the name.</summary>
+    public static bool Claim(string name) => !Compat.IsMono || Listen(name) != null;
+
+    /// <summary>Another process's <see cref="Set"/> of the name sets this process's named event.</summary>
+    public static void Serve(EventWaitHandle ev, string name)
+    {
+        if (Compat.IsMono && Listen(name) is { } s)
+            new Thread(() => { while (true) { s.Accept().Close(); ev.Set(); } }) { IsBackground = true }.Start();
+    }
+
+    /// <summary>Sets the named event that another process serves; false when none does.</summary>
+    public static bool Set(string name)
+    {
+        try
+        {
+            using var s = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.Unix, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Unspecified);
+            s.Connect(new Abstract(name));
+            return true;
+        }
+        catch (System.Net.Sockets.SocketException) { return false; }
+    }
+
+    static System.Net.Sockets.Socket? Listen(string name)
+    {
+        var s = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.Unix, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Unspecified);
+        try
+        {
+            s.Bind(new Abstract(name));
+            s.Listen(4);
+            lock (Held) Held.Add(s);
+            return s;
+        }
+        catch (System.Net.Sockets.SocketException) { s.Close(); return null; }
+    }
+
+    /// <summary>sockaddr_un of an abstract name: the family, a zero byte, the name.</summary>
+    sealed class Abstract(string name) : System.Net.EndPoint
+    {
+        public override System.Net.Sockets.AddressFamily AddressFamily => System.Net.Sockets.AddressFamily.Unix;
+
+        public override System.Net.SocketAddress Serialize()
+        {
+            var bytes = System.Text.Encoding.UTF8.GetBytes("PelroTec/" + name);
+            var address = new System.Net.SocketAddress(AddressFamily, 3 + bytes.Length);
+            for (var i = 0; i < bytes.Length; i++) address[3 + i] = bytes[i];
+            return address;
+        }
+
+        public override System.Net.EndPoint Create(System.Net.SocketAddress address) => this;
+    }
+}

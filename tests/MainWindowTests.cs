@@ -19,14 +19,11 @@ public class MainWindowTests(ServerFixture server)
         settings.SetToken(await server.SignInAsync(email, password));
         settings.Save();
         var w = Shared.Run(() => { var f = new MainWindow(); f.Show(); return f; });
-        await Ui.Until(() => Shared.Run(() => Find<Label>(w, l => l.Text.StartsWith("Bu bilgisayar  ID")) != null), "this computer not shown");
+        await Ui.Until(() => Shared.Run(() => Ui.Find<Label>(w, l => l.Text.StartsWith("Bu bilgisayar  ID")) != null), "this computer not shown");
         return w;
     }
 
     static void Close(MainWindow w) => Shared.Run(() => { w.Close(); w.Dispose(); return 0; });
-
-    static T? Find<T>(Control root, Func<T, bool> match) where T : Control =>
-        root.Controls.Cast<Control>().Select(c => c is T t && match(t) ? t : Find(c, match)).FirstOrDefault(c => c != null);
 
     [Fact]
     public async Task An_installed_copy_shows_the_services_agent_as_this_computer()
@@ -44,7 +41,7 @@ public class MainWindowTests(ServerFixture server)
             HostStatus? s = null;
             await Ui.Until(() => (s = HostPipe.SendAsync(new HostCommand("status"), 2000).Result) is { Ready: true }, "agent not ready", 30000);
             var w = await OpenAsync(ServerFixture.OperatorEmail, ServerFixture.OperatorPassword);
-            var shown = Shared.Run(() => Find<Label>(w, l => l.Text.StartsWith("Bu bilgisayar"))!.Text);
+            var shown = Shared.Run(() => Ui.Find<Label>(w, l => l.Text.StartsWith("Bu bilgisayar"))!.Text);
             Assert.Equal($"Bu bilgisayar  ID {UiKit.FormatId(s!.ConnectId)}   Parola {s.Password}", shown);
             Close(w);
         }
@@ -70,10 +67,10 @@ public class MainWindowTests(ServerFixture server)
         await viewer.InviteColleagueAsync((await viewer.ListColleaguesAsync()).Single(c => c.Name == "Ayşe Yılmaz").Id);
 
         var w = await OpenAsync(ServerFixture.OperatorEmail, ServerFixture.OperatorPassword);
-        var page = Shared.Run(() => Find<TabPage>(w, p => p.Text.StartsWith("Ekip davetleri"))!);
-        var list = Shared.Run(() => Find<ListView>(page, _ => true)!);
+        var page = Shared.Run(() => Ui.Find<TabPage>(w, p => p.Text.StartsWith("Ekip davetleri"))!);
+        var list = Shared.Run(() => Ui.Find<ListView>(page, _ => true)!);
         await Ui.Until(() => Shared.Run(() => page.Text) == "Ekip davetleri (1)", "invite not listed");
-        Shared.Run(() => { ((TabControl)page.Parent).SelectedTab = page; list.Items[0].Selected = true; Find<Button>(page, b => b.Text == "Reddet")!.PerformClick(); return 0; });
+        Shared.Run(() => { ((TabControl)page.Parent).SelectedTab = page; list.Items[0].Selected = true; Ui.Find<Button>(page, b => b.Text == "Reddet")!.PerformClick(); return 0; });
         await Ui.Until(() => Shared.Run(() => page.Text == "Ekip davetleri" && list.Items.Count == 0), "answered invite still listed", 4000);
         Close(w);
         await host.DisposeAsync();
@@ -90,11 +87,42 @@ public class MainWindowTests(ServerFixture server)
         Shared.Form.BeginInvoke(new Action(() => edit.Invoke(w, null)));
         ProfileForm? dlg = null;
         await Ui.Until(() => (dlg = Shared.Run(() => Application.OpenForms.OfType<ProfileForm>().FirstOrDefault())) != null, "profile dialog not open");
-        Shared.Run(() => { Find<TextBox>(dlg!, t => t.Text == "Destek Uzmanı")!.Text = "Kıdemli Destek Uzmanı"; dlg!.AcceptButton.PerformClick(); return 0; });
+        Shared.Run(() => { Ui.Find<TextBox>(dlg!, t => t.Text == "Destek Uzmanı")!.Text = "Kıdemli Destek Uzmanı"; dlg!.AcceptButton.PerformClick(); return 0; });
         await Ui.Until(() => api.MeAsync().Result.Title == "Kıdemli Destek Uzmanı", "title not saved");
         await Task.Delay(500);
         Assert.NotNull(await api.PhotoAsync());
         await api.UpdateMeAsync("Ayşe Yılmaz", "Destek Uzmanı");
         Close(w);
+    }
+}
+
+[Collection("server")]
+public class SetupWizardTests(ServerFixture server)
+{
+    [Fact]
+    public async Task The_host_packages_wizard_verifies_the_account_on_the_operator_settings_server()
+    {
+        using var kept = new KeptHostConfig();
+        File.Delete(Path.Combine(HostConfig.Dir, "host.json"));
+        var settings = OperatorSettings.Load();
+        settings.Server = server.Url.ToString();
+        settings.Email = ServerFixture.OperatorEmail;
+        settings.Save();
+        Product.OverrideModuleCode(ServerFixture.ModuleCode);
+        var ui = UiThread.Shared;
+        try
+        {
+            var wizard = ui.Run(() => { var w = new SetupWizard(); w.Show(); Ui.Find<Button>(w, b => b.Text == "İleri")!.PerformClick(); return w; });
+            ui.Run(() =>
+            {
+                Ui.Find<TextBox>(wizard, t => t.UseSystemPasswordChar)!.Text = ServerFixture.OperatorPassword;
+                Ui.Find<TextBox>(wizard, t => t.MaxLength == 6)!.Text = ServerFixture.Totp();
+                Ui.Find<Button>(wizard, b => b.Text == "Doğrula")!.PerformClick();
+                return 0;
+            });
+            await Ui.Until(() => ui.Run(() => Ui.Find<Label>(wizard, l => l.Text.StartsWith("✔ Doğrulandı") && l.Visible)) != null, "account not verified");
+            ui.Run(() => { wizard.Close(); return 0; });
+        }
+        finally { typeof(Product).GetField("_moduleOverride", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.SetValue(null, null); }
     }
 }

@@ -9,14 +9,18 @@ namespace PelroTec.Tests;
 [Collection("server")]
 public class PipeTests(ServerFixture server)
 {
+    static readonly string Exe = Path.Combine(AppContext.BaseDirectory, "PelroTec.exe");
+
+    /// <summary>PelroTec.exe in the mode given, as its own process (through mono under Mono).</summary>
+    static Process Start(string mode) => Process.Start(new ProcessStartInfo(Type.GetType("Mono.Runtime") != null ? "mono" : Exe,
+        Type.GetType("Mono.Runtime") != null ? $"\"{Exe}\" {mode}" : mode) { UseShellExecute = false })!;
+
     [Fact]
     public async Task The_agent_answers_status_rotate_reload_pause_and_update_check()
     {
         using var kept = new KeptHostConfig();
         new HostConfig { Server = server.Url.ToString(), Name = "Boru PC", Unattended = false }.Save();
-        var exe = Path.Combine(AppContext.BaseDirectory, "PelroTec.exe");
-        using var agent = Process.Start(new ProcessStartInfo(Type.GetType("Mono.Runtime") != null ? "mono" : exe,
-            Type.GetType("Mono.Runtime") != null ? $"\"{exe}\" --agent" : "--agent") { UseShellExecute = false })!;
+        using var agent = Start("--agent");
         try
         {
             HostStatus? s = null;
@@ -36,8 +40,20 @@ public class PipeTests(ServerFixture server)
 
             var update = await HostPipe.SendAsync(new HostCommand("checkupdate"), 30000);
             Assert.StartsWith("error:", update!.Result);
-            File.Copy(exe, Path.Combine(ServerFixture.FilesDir, "host.exe"), true);
+            File.Copy(Exe, Path.Combine(ServerFixture.FilesDir, "host.exe"), true);
             Assert.Equal("uptodate", (await HostPipe.SendAsync(new HostCommand("checkupdate"), 30000))!.Result);
+            // A newer build served: the agent starts its updater, with the assemblies and config it needs beside it.
+            File.WriteAllBytes(Path.Combine(ServerFixture.FilesDir, "host.exe"), [.. File.ReadAllBytes(Exe), 0]);
+            Assert.Equal("updating", (await HostPipe.SendAsync(new HostCommand("checkupdate"), 30000))!.Result);
+            var updater = Path.Combine(HostConfig.Dir, "guncelleme");
+            Assert.True(File.Exists(Path.Combine(updater, "System.Text.Json.dll")) && File.Exists(Path.Combine(updater, "TempoGuncelle.exe.config")));
+
+            using (var second = Start("--agent"))
+            {
+                var exited = second.WaitForExit(20000);
+                if (!exited) second.Kill();
+                Assert.True(exited, "a second agent kept running beside the first");
+            }
 
             var ui = UiThread.Shared;
             using var client = ui.Run(() => new HostPipeClient(ui.Form));
@@ -54,7 +70,27 @@ public class PipeTests(ServerFixture server)
         {
             agent.Kill();
             agent.WaitForExit(5000);
+            try { Directory.Delete(Path.Combine(HostConfig.Dir, "guncelleme"), true); } catch { }
         }
         Assert.Null(await HostPipe.SendAsync(new HostCommand("status"), 1000));
+    }
+
+    [Fact]
+    public async Task A_second_start_shows_the_running_trays_window()
+    {
+        using var tray = Start("--tray");
+        try
+        {
+            await Ui.Until(TrayApp.SignalShow, "the running tray took no signal", 30000);
+            using var second = Start("--tray");
+            var exited = second.WaitForExit(20000);
+            if (!exited) second.Kill();
+            Assert.True(exited, "a second tray kept running beside the first");
+        }
+        finally
+        {
+            tray.Kill();
+            tray.WaitForExit(5000);
+        }
     }
 }

@@ -39,6 +39,8 @@ public class SilentInstallTests(ServerFixture server)
         using var kept = new KeptHostConfig();
         var dir = CopyProgram();
         var state = Path.Combine(dir, "state");
+        var logged = File.Exists(Log.FilePath) ? File.ReadLines(Log.FilePath).Count() : 0;
+        int? tray = null;
         try
         {
             Assert.Equal(Mono ? 1603 & 0xFF : 1603, Run(dir, state, "--install-silent", "TOKEN=yanlis-kod", $"SERVER={server.Url}", "FLAVOR=host"));
@@ -46,6 +48,10 @@ public class SilentInstallTests(ServerFixture server)
 
             Assert.Equal(0, Run(dir, state, "--install-silent", $"TOKEN={ServerFixture.DeployToken}", $"SERVER={server.Url}",
                 $"MODULE={ServerFixture.ModuleCode}", "FLAVOR=host"));
+            // The service starts the agent, and the tray in the session once.
+            await Ui.Until(() => (tray = File.ReadLines(Log.FilePath).Skip(logged)
+                .Select(l => System.Text.RegularExpressions.Regex.Match(l, @"tepsi oturum \d+ içinde başlatıldı \(süreç (\d+)\)"))
+                .Where(m => m.Success).Select(m => (int?)int.Parse(m.Groups[1].Value)).FirstOrDefault()) != null, "the service started no tray");
             var cfg = HostConfig.Load()!;
             Assert.Matches("^[0-9]{9}$", cfg.ConnectId);
             Assert.Equal("Muhasebe", cfg.GroupName);
@@ -64,6 +70,8 @@ public class SilentInstallTests(ServerFixture server)
         }
         finally
         {
+            if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\PelroTec") != null) Run(dir, state, "--uninstall-silent");
+            if (tray != null) try { Process.GetProcessById(tray.Value).Kill(); } catch { }
             try { Directory.Delete(dir, true); } catch { }
         }
     }

@@ -36,6 +36,10 @@ static class Ui
         for (var t = 0; t < ms && !done(); t += 50) await Task.Delay(50);
         Assert.True(done(), what);
     }
+
+    /// <summary>The first control below root of the type that matches.</summary>
+    public static T? Find<T>(Control root, Func<T, bool> match) where T : Control =>
+        root.Controls.Cast<Control>().Select(c => c is T t && match(t) ? t : Find(c, match)).FirstOrDefault(c => c != null);
 }
 
 /// <summary>The machine's host.json as it was before a test, put back (or removed) after it.</summary>

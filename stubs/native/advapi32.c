@@ -220,6 +220,8 @@ void *GetCurrentProcess(void) { return (void *)-1; }
 int OpenProcessToken(void *process, uint32_t access, void **token) { *token = (void *)2; return 1; }
 int DuplicateTokenEx(void *token, uint32_t access, void *attrs, int level, int type, void **dup) { *dup = (void *)3; return 1; }
 int SetTokenInformation(void *token, int cls, void *info, uint32_t len) { return 1; }
+/* The session's signed-in user is the user the service runs as. */
+int WTSQueryUserToken(uint32_t session, void **token) { if (session != 1) FAIL(7022); *token = (void *)4; return 1; }
 
 typedef struct { void *hProcess, *hThread; uint32_t pid, tid; } PROCESS_INFORMATION;
 typedef struct { pid_t pid; int done, code; pthread_mutex_t m; pthread_cond_t c; } PROC;

@@ -206,7 +206,13 @@ internal static class AppUpdate
                 FileSystemRights.FullControl,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None, AccessControlType.Allow));
-        new DirectoryInfo(dir).SetAccessControl(sec);
+        try { new DirectoryInfo(dir).SetAccessControl(sec); }
+        catch (PlatformNotSupportedException) { }
+        // Güncelleyici kopyası programın yanındaki derlemeler ve .config olmadan açılamaz: onlar da yanına gider.
+        foreach (var dll in Directory.GetFiles(Path.GetDirectoryName(Environment.ProcessPath)!, "*.dll"))
+            File.Copy(dll, Path.Combine(dir, Path.GetFileName(dll)), true);
+        if (File.Exists(Environment.ProcessPath + ".config"))
+            File.Copy(Environment.ProcessPath + ".config", Path.Combine(dir, "TempoGuncelle.exe.config"), true);
         return Path.Combine(dir, "TempoGuncelle.exe");
     }
 

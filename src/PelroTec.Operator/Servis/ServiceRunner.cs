@@ -71,6 +71,7 @@ internal static class ServiceRunner
     {
         nint agent = 0;
         var session = Win32.NO_SESSION;
+        var traySession = Win32.NO_SESSION;
         while (!Stopping.WaitOne(1000))
         {
             var active = Win32.WTSGetActiveConsoleSessionId();
@@ -90,6 +91,7 @@ internal static class ServiceRunner
             {
                 agent = StartAgent(active);
                 session = active;
+                if (agent != 0 && traySession != active) { StartTray(active); traySession = active; }
                 if (agent == 0) Stopping.WaitOne(5000);
             }
         }
@@ -124,6 +126,25 @@ internal static class ServiceRunner
             if (user != 0) Win32.CloseHandle(user);
             if (token != 0) Win32.CloseHandle(token);
         }
+    }
+
+    /// <summary>Oturumun kullanıcısı adına tepsi simgesi (--tray): Run kaydının yerine, oturum başına bir kez.</summary>
+    static void StartTray(uint session)
+    {
+        nint user = 0;
+        try
+        {
+            if (!Win32.WTSQueryUserToken(session, out user)) throw new Win32Exception(Marshal.GetLastWin32Error());
+            var exe = Environment.ProcessPath!;
+            var si = new Win32.StartupInfo { cb = Marshal.SizeOf<Win32.StartupInfo>(), lpDesktop = "winsta0\\default" };
+            if (!Win32.CreateProcessAsUser(user, null, $"\"{exe}\" --tray", 0, 0, false, 0, 0, Path.GetDirectoryName(exe), ref si, out var pi))
+                throw new Win32Exception(Marshal.GetLastWin32Error());
+            Win32.CloseHandle(pi.hThread);
+            Win32.CloseHandle(pi.hProcess);
+            Log.Write($"Servis: tepsi oturum {session} içinde başlatıldı (süreç {pi.dwProcessId}).");
+        }
+        catch (Exception ex) { Log.Write("Servis: tepsi başlatılamadı: " + ex.Message); }
+        finally { if (user != 0) Win32.CloseHandle(user); }
     }
 
     static void StopAgent(nint agent)

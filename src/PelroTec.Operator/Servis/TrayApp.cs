@@ -32,6 +32,7 @@ internal sealed class TrayApp : ApplicationContext
     /// <summary>Çalışan bir tepsi varsa penceresini göstermesi için sinyal verir.</summary>
     public static bool SignalShow()
     {
+        if (Compat.IsMono) return NamedObjects.Set(ShowEventName);
         try
         {
             using var ev = EventWaitHandle.OpenExisting(ShowEventName);
@@ -44,7 +45,7 @@ internal sealed class TrayApp : ApplicationContext
     public static int Run(bool show)
     {
         using var mutex = new Mutex(true, "Local\\PelroTec.Tray", out var ours);
-        if (!ours)
+        if (!ours || !NamedObjects.Claim("Local\\PelroTec.Tray"))
         {
             // Tepsi zaten çalışıyor — istenirse onun penceresini öne getir.
             if (show) SignalShow();
@@ -103,6 +104,7 @@ internal sealed class TrayApp : ApplicationContext
 
         // Başka bir süreç (ör. kısayolla ikinci açılış) pencereyi bu olayla isteyebilir.
         _showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, ShowEventName);
+        NamedObjects.Serve(_showEvent, ShowEventName);
         _showWait = ThreadPool.RegisterWaitForSingleObject(_showEvent,
             (_, _) => { if (!_ui.IsDisposed) _ui.BeginInvoke((MethodInvoker)ShowWindow); }, null, -1, false);
 

@@ -21,7 +21,7 @@ internal sealed class AgentApp : ApplicationContext
         try { CoInitializeSecurity(nint.Zero, -1, nint.Zero, nint.Zero, 1, 2, nint.Zero, 0, nint.Zero); }
         catch { }
         using var single = new Mutex(true, "Global\\PelroTec.Agent", out var first);
-        if (!first)
+        if (!first || !NamedObjects.Claim("Global\\PelroTec.Agent"))
         {
             Log.Write("Ajan zaten çalışıyor; ikinci örnek kapandı.");
             return 0;

@@ -122,6 +122,9 @@ internal static class Win32
     [DllImport("kernel32.dll")]
     public static extern nint GetCurrentProcess();
 
+    [DllImport("wtsapi32.dll", SetLastError = true)]
+    public static extern bool WTSQueryUserToken(uint session, out nint token);
+
     [DllImport("advapi32.dll", SetLastError = true)]
     public static extern bool OpenProcessToken(nint process, uint access, out nint token);
 

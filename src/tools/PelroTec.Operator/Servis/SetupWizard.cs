@@ -84,7 +84,7 @@ internal sealed class SetupWizard : Form
 
         // API uç noktası: operator.settings; Host paketinde kurulu config'te; ikisi de yoksa resmi.
         var endpoint = _flavor == Flavor.Host
-            ? _existing?.Server ?? "https://remote-support.example"
+            ? _existing?.Server ?? (_opSettings.Server != new OperatorSettings().Server ? _opSettings.Server : "https://remote-support.example")
             : _opSettings.Server;
         _api.Server = PocApi.ParseServer(endpoint) ?? new Uri("https://remote-support.example");
         _license = new CheckBox { Text = "Lisans sözleşmesini okudum, kabul ediyorum", Checked = true, AutoSize = true };
