@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using PelroTec.Agent;
 using PelroTec.Operator;
 using PelroTec.Operator.Servis;
@@ -33,8 +32,7 @@ public class MainWindowTests(ServerFixture server)
         var state = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pelrotec-state-" + Guid.NewGuid().ToString("N"))).FullName;
         Directory.CreateDirectory(Path.Combine(state, "services"));
         File.WriteAllText(Path.Combine(state, "services", "PelroTec"), "PelroTec.exe --service\n0\n");
-        var exe = Path.Combine(AppContext.BaseDirectory, "PelroTec.exe");
-        using var agent = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --agent") { UseShellExecute = false })!;
+        using var agent = PipeTests.Start("--agent");
         Environment.SetEnvironmentVariable("WINSTUB_STATE", state);
         try
         {

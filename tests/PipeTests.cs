@@ -12,7 +12,7 @@ public class PipeTests(ServerFixture server)
     static readonly string Exe = Path.Combine(AppContext.BaseDirectory, "PelroTec.exe");
 
     /// <summary>PelroTec.exe in the mode given, as its own process (through mono under Mono).</summary>
-    static Process Start(string mode) => Process.Start(new ProcessStartInfo(Type.GetType("Mono.Runtime") != null ? "mono" : Exe,
+    internal static Process Start(string mode) => Process.Start(new ProcessStartInfo(Type.GetType("Mono.Runtime") != null ? "mono" : Exe,
         Type.GetType("Mono.Runtime") != null ? $"\"{Exe}\" {mode}" : mode) { UseShellExecute = false })!;
 
     [Fact]

@@ -107,14 +107,7 @@ internal static class ServiceRunner
                 || !Win32.DuplicateTokenEx(token, MAXIMUM_ALLOWED, 0, SecurityIdentification, TokenPrimary, out user)
                 || !Win32.SetTokenInformation(user, TokenSessionId, ref session, sizeof(uint)))
                 throw new Win32Exception(Marshal.GetLastWin32Error());
-            var exe = Environment.ProcessPath!;
-            var si = new Win32.StartupInfo { cb = Marshal.SizeOf<Win32.StartupInfo>(), lpDesktop = "winsta0\\default" };
-            if (!Win32.CreateProcessAsUser(user, null, $"\"{exe}\" --agent", 0, 0, false, CREATE_NO_WINDOW, 0,
-                    Path.GetDirectoryName(exe), ref si, out var pi))
-                throw new Win32Exception(Marshal.GetLastWin32Error());
-            Win32.CloseHandle(pi.hThread);
-            Log.Write($"Servis: ajan oturum {session} içinde başlatıldı (süreç {pi.dwProcessId}).");
-            return pi.hProcess;
+            return Launch(user, "--agent", CREATE_NO_WINDOW, session, "ajan");
         }
         catch (Exception ex)
         {
@@ -135,16 +128,23 @@ internal static class ServiceRunner
         try
         {
             if (!Win32.WTSQueryUserToken(session, out user)) throw new Win32Exception(Marshal.GetLastWin32Error());
-            var exe = Environment.ProcessPath!;
-            var si = new Win32.StartupInfo { cb = Marshal.SizeOf<Win32.StartupInfo>(), lpDesktop = "winsta0\\default" };
-            if (!Win32.CreateProcessAsUser(user, null, $"\"{exe}\" --tray", 0, 0, false, 0, 0, Path.GetDirectoryName(exe), ref si, out var pi))
-                throw new Win32Exception(Marshal.GetLastWin32Error());
-            Win32.CloseHandle(pi.hThread);
-            Win32.CloseHandle(pi.hProcess);
-            Log.Write($"Servis: tepsi oturum {session} içinde başlatıldı (süreç {pi.dwProcessId}).");
+            Win32.CloseHandle(Launch(user, "--tray", 0, session, "tepsi"));
         }
         catch (Exception ex) { Log.Write("Servis: tepsi başlatılamadı: " + ex.Message); }
         finally { if (user != 0) Win32.CloseHandle(user); }
+    }
+
+    /// <summary>Bu dosyayı jetonun kullanıcısı adına, verilen kipte etkin masaüstünde başlatır; süreç tutamacını döner.</summary>
+    static nint Launch(nint user, string mode, uint flags, uint session, string what)
+    {
+        var exe = Environment.ProcessPath!;
+        var si = new Win32.StartupInfo { cb = Marshal.SizeOf<Win32.StartupInfo>(), lpDesktop = "winsta0\\default" };
+        if (!Win32.CreateProcessAsUser(user, null, $"\"{exe}\" {mode}", 0, 0, false, flags, 0,
+                Path.GetDirectoryName(exe), ref si, out var pi))
+            throw new Win32Exception(Marshal.GetLastWin32Error());
+        Win32.CloseHandle(pi.hThread);
+        Log.Write($"Servis: {what} oturum {session} içinde başlatıldı (süreç {pi.dwProcessId}).");
+        return pi.hProcess;
     }
 
     static void StopAgent(nint agent)
