@@ -20,6 +20,19 @@ static class Compat
             (IsMono ? System.Reflection.Assembly.GetEntryAssembly()?.Location : null) ?? Process.GetCurrentProcess().MainModule?.FileName;
     }
 
+    /// <summary>Processes by program name. Under Mono the program's processes are named mono: there the program
+    /// is the first .exe on the command line.</summary>
+    public static Process[] ProcessesByName(string name) => !IsMono ? Process.GetProcessesByName(name)
+        : Process.GetProcesses().Where(p => string.Equals(Path.GetFileNameWithoutExtension(ProgramPath(p)), name, StringComparison.OrdinalIgnoreCase)).ToArray();
+
+    /// <summary>The program file a process runs.</summary>
+    public static string? ProgramPath(Process p)
+    {
+        if (!IsMono) return p.MainModule?.FileName;
+        try { return File.ReadAllText($"/proc/{p.Id}/cmdline").Split('\0').FirstOrDefault(a => a.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)); }
+        catch { return null; }
+    }
+
     extension(ObjectDisposedException)
     {
         public static void ThrowIf(bool condition, object instance)

@@ -65,6 +65,8 @@ public class SilentInstallTests(ServerFixture server)
             Assert.Contains((await api.BookAsync()).Computers, c => c.ConnectId == cfg.ConnectId);
 
             Assert.Equal(0, Run(dir, state, "--uninstall-silent"));
+            // Removal ends the program's running processes, the tray among them.
+            await Ui.Until(() => { try { return Process.GetProcessById(tray!.Value).HasExited; } catch (ArgumentException) { return true; } }, "the tray still runs");
             Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\PelroTec"));
             Assert.Null(HostConfig.Load());
         }

@@ -261,9 +261,9 @@ internal static partial class Installer
     internal static void KillOthers(string? onlyDir = null)
     {
         // Hem ObreLin hem PelroTec adlı süreçleri kapat — eski kurulumlardan kalmış olabilir.
-        var dirFilter = onlyDir == null ? null : Path.GetFullPath(onlyDir).TrimEnd('\\') + "\\";
+        var dirFilter = onlyDir == null ? null : Path.GetFullPath(onlyDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         foreach (var name in new[] { "ObreLin", "PelroTec" })
-            foreach (var p in Process.GetProcessesByName(name))
+            foreach (var p in Compat.ProcessesByName(name))
             {
                 using (p)
                 {
@@ -271,7 +271,7 @@ internal static partial class Installer
                     if (dirFilter != null)
                     {
                         string? path = null;
-                        try { path = p.MainModule?.FileName; } catch { }
+                        try { path = Compat.ProgramPath(p); } catch { }
                         if (path == null || !path.StartsWith(dirFilter, StringComparison.OrdinalIgnoreCase)) continue;
                     }
                     try { p.Kill(); p.WaitForExit(3000); } catch { }
