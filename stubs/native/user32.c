@@ -102,9 +102,8 @@ unsigned SendInput(unsigned count, INPUT *inputs, int size) {
     return count;
 }
 
-/* Xvfb has no keyboard or mouse of its own to block: the lock succeeds and keeps the state it was given. */
-static int input_blocked;
-int BlockInput(int block) { input_blocked = block != 0; return 1; }
+/* Xvfb has no keyboard or mouse of its own to block: the lock succeeds. */
+int BlockInput(int block) { return 1; }
 
 void *OpenInputDesktop(uint32_t flags, int inherit, uint32_t access) { return (void *)1; }
 int SetThreadDesktop(void *desk) { return 1; }
