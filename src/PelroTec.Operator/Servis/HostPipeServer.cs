@@ -45,15 +45,16 @@ internal sealed class HostPipeServer : IDisposable
     {
         while (!_cts.IsCancellationRequested)
         {
-            NamedPipeServerStream pipe;
+            NamedPipeServerStream? pipe = null;
             try
             {
                 pipe = Create();
                 await pipe.WaitForConnectionAsync(_cts.Token);
             }
-            catch (OperationCanceledException) { return; }
+            catch (OperationCanceledException) { pipe?.Dispose(); return; }
             catch (Exception ex)
             {
+                pipe?.Dispose();
                 Log.Write("Boru açılamadı: " + ex.Message);
                 await Task.Delay(1000);
                 continue;

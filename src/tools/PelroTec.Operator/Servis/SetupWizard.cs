@@ -125,7 +125,7 @@ internal sealed class SetupWizard : Form
             Padding = new Padding(10, 10, 14, 10),
             BackColor = Color.FromArgb(250, 251, 253),
         };
-        footer.Paint += (_, e) => e.Graphics.DrawLine(new Pen(Color.FromArgb(226, 231, 240)), 0, 0, footer.Width, 0);
+        footer.Paint += (_, e) => { using var pen = new Pen(Color.FromArgb(226, 231, 240)); e.Graphics.DrawLine(pen, 0, 0, footer.Width, 0); };
         _next = UiKit.Filled("İleri", UiKit.Accent);
         _back = UiKit.Outline("İptal", UiKit.Line, UiKit.Ink);
         _next.Size = new Size(96, 34);
