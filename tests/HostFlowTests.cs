@@ -48,6 +48,26 @@ public class HostFlowTests(ServerFixture server)
         await Ui.Until(() => !host.InSession, "host still in session after the operator left");
         await ui.Run(() => host.StopAsync());
     }
+
+    [Fact]
+    public async Task Pausing_while_the_id_is_requested_keeps_incoming_connections_closed_until_resumed()
+    {
+        var ui = UiThread.Shared;
+        var key = HostConfig.NewKey();
+        var host = ui.Run(() => new HostService(ui.Form, new HostOptions
+        {
+            Server = () => server.Url, Label = () => "Kasa PC", DeviceKey = () => key,
+            Unattended = () => true, Notify = () => false,
+        }));
+        var opening = ui.Run(() => host.OpenAsync());
+        await ui.Run(() => host.SetPausedAsync(true));
+        await opening;
+        await Task.Delay(500);
+        Assert.Equal((null, false, "Gelen bağlantılar geçici olarak kapalı"), (host.ConnectId, host.Ready, host.StatusText));
+        await ui.Run(() => host.SetPausedAsync(false));
+        await Ui.Until(() => host.Ready && host.ConnectId != null, "host not ready after resuming");
+        await ui.Run(() => host.StopAsync());
+    }
 }
 
 [Collection("server")]
@@ -130,6 +150,22 @@ public class ConsentTests(ServerFixture server)
         await Ui.Until(() => viewer.RemoteInputBlocked, "input not locked");
         viewer.SendControl("{\"t\":\"block\",\"on\":false}");
         await Ui.Until(() => !viewer.RemoteInputBlocked && locked.Count == 2, "input not unlocked");
+        Assert.Equal([true, false], locked);
+        await viewer.DisposeAsync();
+        await host.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task The_lock_lifts_when_the_operator_who_set_it_leaves()
+    {
+        var (host, viewer) = await JoinAsync(_ => Task.FromResult(new ConsentAnswer(true, true, true)));
+        var locked = new List<bool>();
+        host.InputBlockChanged += (on, _) => locked.Add(on);
+        await Ui.Until(() => viewer.State == ViewerState.Connected && viewer.CustomerControl == true, "viewer not connected");
+        viewer.SendControl("{\"t\":\"block\",\"on\":true}");
+        await Ui.Until(() => viewer.RemoteInputBlocked, "input not locked");
+        await viewer.LeaveAsync();
+        await Ui.Until(() => locked.Count == 2, "input still locked after the operator left");
         Assert.Equal([true, false], locked);
         await viewer.DisposeAsync();
         await host.DisposeAsync();

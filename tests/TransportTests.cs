@@ -105,4 +105,70 @@ public class TransportTests
         a.close();
         b.close();
     }
+
+    /// <summary>A source and a receiver whose frames go straight to each other, as over an open channel.</summary>
+    static (FileClip Source, FileClip Receiver, string File) Linked(int size, Action<byte[]>? toReceiver = null)
+    {
+        string Dir(string name) => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"pelrotec-{name}-" + Guid.NewGuid().ToString("N"))).FullName;
+        var file = Path.Combine(Dir("src"), "yedek.bin");
+        File.WriteAllBytes(file, Enumerable.Range(0, size).Select(i => (byte)(i * 31)).ToArray());
+        FileClip? source = null, receiver = null;
+        source = new FileClip(() => true, d => { toReceiver?.Invoke(d); receiver!.OnMessage(d, true); }, () => 0, Dir("src"));
+        receiver = new FileClip(() => true, d => source.OnMessage(d, true), () => 0, Dir("dst"));
+        return (source, receiver, file);
+    }
+
+    static async Task<FileClip.Announcement> AnnounceAsync(FileClip source, FileClip receiver, string file)
+    {
+        var announced = new TaskCompletionSource<FileClip.Announcement>();
+        receiver.Announced += a => announced.TrySetResult(a);
+        source.Announce([file]);
+        Assert.True(await Task.WhenAny(announced.Task, Task.Delay(5000)) == announced.Task, "not announced");
+        return announced.Task.Result;
+    }
+
+    [Fact]
+    public async Task A_pasted_file_closed_early_stops_its_stream()
+    {
+        long sent = 0;
+        var ended = new TaskCompletionSource<bool>();
+        var (source, receiver, file) = Linked(4 << 20, d =>
+        {
+            if (d[0] == 1) Interlocked.Add(ref sent, d.Length - 21);
+            if (d[0] == 7) ended.TrySetResult(true);
+        });
+        var ann = await AnnounceAsync(source, receiver, file);
+        var remote = receiver.OpenRemote(ann.Id, 0, 4 << 20);
+        Assert.True(remote.Read(new byte[1000], 1000) > 0);
+        remote.Cancel();
+        Assert.True(await Task.WhenAny(ended.Task, Task.Delay(10000)) == ended.Task, "entry not ended");
+        Assert.True(Interlocked.Read(ref sent) < 1 << 20, $"{sent} bytes sent after the receiver closed the file");
+    }
+
+    [Fact]
+    public async Task A_repeated_fetch_of_a_copy_still_delivers_it()
+    {
+        var (source, receiver, file) = Linked(1 << 20);
+        var ann = await AnnounceAsync(source, receiver, file);
+        var got = receiver.FetchAsync(ann.Id, TimeSpan.FromSeconds(20));
+        byte[] fetch = [5, .. ann.Id.ToByteArray(), 0, 0, 0, 0];
+        await Task.Delay(100);
+        source.OnMessage(fetch, true);
+        var paths = await got;
+        Assert.NotNull(paths);
+        Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Assert.Single(paths)));
+    }
+
+    [Fact]
+    public async Task A_transfer_with_more_bytes_than_offered_is_dropped()
+    {
+        var frames = new List<byte[]>();
+        var (_, receiver, file) = Linked(1000);
+        await new FileClip(() => true, frames.Add, () => 0, Path.GetTempPath()).SendAsync([file]);
+        Assert.Equal([0, 1, 2], frames.Select(f => (int)f[0]));
+        IReadOnlyList<string>? got = null;
+        receiver.Received += p => got = p;
+        foreach (var f in new[] { frames[0], frames[1], frames[1], frames[2] }) receiver.OnMessage(f, true);
+        Assert.Null(got);
+    }
 }

@@ -67,6 +67,8 @@ public sealed class FileClip
     /// </summary>
     private readonly ConcurrentDictionary<(Guid, int), RemoteFile> _streams = new();
     private readonly Channel<(Guid Id, int Index)> _streamRequests = Channel.CreateUnbounded<(Guid, int)>();
+    /// <summary>Requested entries not yet streamed to the end; the receiver's cancel stops one.</summary>
+    private readonly ConcurrentDictionary<(Guid, int), CancellationTokenSource> _streamStops = new();
     private bool _streamWorker;
 
     public event Action<string, bool>? Log;
@@ -125,11 +127,13 @@ public sealed class FileClip
 
     public async Task SendAsync(IReadOnlyList<string> paths, Guid? requestedId = null)
     {
-        _sending?.Cancel();
+        var previous = _sending;
         var cts = new CancellationTokenSource();
         _sending = cts;
         var ct = cts.Token;
         var id = requestedId ?? Guid.NewGuid();
+        _sendingId = id;
+        previous?.Cancel();   // after this send took over: a cancelled send of the same id leaves it be
         try
         {
             var (items, sources, tops, total) = Enumerate(paths);
@@ -163,6 +167,7 @@ public sealed class FileClip
                         if (!(busy || _buffered() > MaxBuffered || slack > 0)) break;
                         await Task.Delay(busy ? 25 : 5, ct);
                     }
+                    ct.ThrowIfCancellationRequested();   // a newer send may have taken this id
                     _send(Frame(1, id, i, buf, n));
                     sent += n;
                 }
@@ -172,12 +177,13 @@ public sealed class FileClip
         }
         catch (OperationCanceledException)
         {
-            try { if (_isOpen()) _send(Frame(3, id, 0, Array.Empty<byte>(), 0)); } catch { }
+            // A newer send of the same announcement already took this id: its receiver must keep it.
+            try { if (_isOpen() && (_sending == cts || _sendingId != id)) _send(Frame(3, id, 0, Array.Empty<byte>(), 0)); } catch { }
             Log?.Invoke("Dosya aktarımı iptal edildi.", false);
         }
         catch (Exception ex)
         {
-            try { if (_isOpen()) _send(Frame(3, id, 0, Array.Empty<byte>(), 0)); } catch { }
+            try { if (_isOpen() && (_sending == cts || _sendingId != id)) _send(Frame(3, id, 0, Array.Empty<byte>(), 0)); } catch { }
             Log?.Invoke("Dosya gönderilemedi: " + ex.Message, true);
         }
     }
@@ -281,6 +287,7 @@ public sealed class FileClip
             {
                 Announced2? a;
                 lock (_announced) _announced.TryGetValue(id, out a);
+                var stop = _streamStops.GetOrAdd((id, index), _ => new CancellationTokenSource());
                 try
                 {
                     if (a == null || index < 0 || index >= a.Items.Count || a.Items[index].D)
@@ -289,7 +296,7 @@ public sealed class FileClip
                     int n;
                     var clock = Stopwatch.StartNew();
                     long sent = 0;
-                    while ((n = await fs.ReadAsync(buf)) > 0)
+                    while ((n = await fs.ReadAsync(buf, stop.Token)) > 0)
                     {
                         while (true)
                         {
@@ -297,7 +304,7 @@ public sealed class FileClip
                             var slack = (sent / MaxBytesPerSecond) - clock.Elapsed.TotalSeconds;
                             bool busy = Busy?.Invoke() is true;
                             if (!(busy || _buffered() > MaxBuffered || slack > 0)) break;
-                            await Task.Delay(busy ? 25 : 5);
+                            await Task.Delay(busy ? 25 : 5, stop.Token);
                         }
                         _send(Frame(1, id, index, buf, n));
                         sent += n;
@@ -307,8 +314,9 @@ public sealed class FileClip
                 catch (Exception ex)
                 {
                     try { if (_isOpen()) _send(Frame(7, id, index, Array.Empty<byte>(), 0)); } catch { }
-                    Log?.Invoke("Dosya gönderilemedi: " + ex.Message, true);
+                    if (!stop.IsCancellationRequested) Log?.Invoke("Dosya gönderilemedi: " + ex.Message, true);
                 }
+                finally { _streamStops.TryRemove((id, index), out _); stop.Dispose(); }
             }
         });
     }
@@ -354,6 +362,7 @@ public sealed class FileClip
                 case 6: // Range — streams this entry alone, so one stalled
                 {       // file does not hold back its neighbours.
                     var sid = new Guid(data.AsSpan(1, 16).ToArray());
+                    _streamStops.GetOrAdd((sid, BitConverter.ToInt32(data, 17)), _ => new CancellationTokenSource());
                     _streamRequests.Writer.TryWrite((sid, BitConverter.ToInt32(data, 17)));
                     StartStreamWorker();
                     break;
@@ -372,7 +381,11 @@ public sealed class FileClip
                     // on the copy the moment it arrives, before Done.
                     foreach (var i in o.Items.Where(x => x.D)) Directory.CreateDirectory(System.IO.Path.Combine(dir, i.P));
                     foreach (var i in o.Items.Where(x => !x.D && x.S == 0)) { var p0 = System.IO.Path.Combine(dir, i.P); Directory.CreateDirectory(System.IO.Path.GetDirectoryName(p0)!); File.Create(p0).Dispose(); }
-                    lock (_incoming) _incoming[o.Id] = new Incoming { Offer = o, Dir = dir };
+                    lock (_incoming)
+                    {
+                        if (_incoming.TryGetValue(o.Id, out var previous)) previous.Stream?.Dispose();
+                        _incoming[o.Id] = new Incoming { Offer = o, Dir = dir };
+                    }
                     Log?.Invoke(Describe(o.Items, o.Total) + " alınıyor...", false);
                     break;
 
@@ -384,9 +397,13 @@ public sealed class FileClip
                     {
                         // The source said no; release the paste that asked for
                         // these instead of leaving it waiting for the timeout.
+                        // From the receiver: it closed that entry, so stop streaming it.
                         if (type == 3)
+                        {
                             lock (_waiting)
                                 if (_waiting.TryGetValue(id, out var w)) w.TrySetResult(null);
+                            if (_streamStops.TryGetValue((id, BitConverter.ToInt32(data, 17)), out var stop)) stop.Cancel();
+                        }
                         break;
                     }
                     if (type == 1) // Frame — open the stream of the entry it names.
@@ -401,9 +418,17 @@ public sealed class FileClip
                             inc.Stream = new FileStream(tp, FileMode.Create, FileAccess.Write, FileShare.Read, 64 * 1024);
                             inc.Index = index;
                         }
-                        inc.Stream!.Write(data, 21, data.Length - 21);
                         inc.Received += data.Length - 21;
-                        if (inc.Received > inc.Offer.Total) throw new IOException("Beklenenden fazla veri.");
+                        if (inc.Received > inc.Offer.Total)
+                        {
+                            lock (_waiting)
+                                if (_waiting.TryGetValue(id, out var w)) w.TrySetResult(null);
+                            inc.Stream?.Dispose();
+                            lock (_incoming) _incoming.Remove(id);
+                            try { Directory.Delete(inc.Dir, true); } catch { }
+                            throw new IOException("Beklenenden fazla veri.");
+                        }
+                        inc.Stream!.Write(data, 21, data.Length - 21);
                     }
                     else if (type == 2) // Done
                     {
@@ -533,6 +558,7 @@ public sealed class FileClip
     readonly Func<ulong> _buffered;
     readonly string _baseDir;
     CancellationTokenSource? _sending;
+    Guid _sendingId;
 
     public FileClip(Func<bool> isOpen, Action<byte[]> send, Func<ulong> buffered, string baseDir)
     {

@@ -95,6 +95,8 @@ sealed class HostService : IHostInfo
                 _retry.Start();
                 return;
             }
+            // Beklerken duraklatıldı ya da durduruldu: bu bağlantı bilgisi kullanılmaz.
+            if (_stopped || _paused) { await session.DisposeAsync(); return; }
             Wire(session);
             _session = session;
             try

@@ -32,6 +32,7 @@ internal sealed class AgentSession : IAsyncDisposable
     string? _ticket;
     volatile bool _ended, _started;
     bool _blocked;
+    string? _blockedBy;   // kilidi koyan operatör
     ConsentAnswer _lastAnswer = new(true, true, true);
     List<(string Id, string Role, string Name, string State, bool Online)> _roster = new();
 
@@ -235,7 +236,12 @@ internal sealed class AgentSession : IAsyncDisposable
         }
         _roster = roster;
         foreach (var id in _peers.Keys.Where(id => !roster.Any(r => r.Item1 == id)).ToList())
-            if (_peers.TryRemove(id, out var gone)) gone.Close();
+            if (_peers.TryRemove(id, out var gone))
+            {
+                gone.Close();
+                // Kilidi koyan operatör ayrıldı: açacak kimse kalmasın diye kilit kalkar.
+                if (_blocked && _blockedBy == id) { Input.Block(false); _blocked = false; InputBlockChanged?.Invoke(false, gone.OperatorName); }
+            }
         foreach (var op in roster.Where(r => r.Item2 == "operator" && r.Item4 == "approved" && r.Item5 && !_peers.ContainsKey(r.Item1)))
             _ = OfferAsync(op.Item1);
         ParticipantsChanged?.Invoke(views);
@@ -453,7 +459,7 @@ internal sealed class AgentSession : IAsyncDisposable
                     break;
                 case "block":
                     var on = B("on");
-                    if (Input.Block(on) || !on) _s._blocked = on;
+                    if (Input.Block(on) || !on) { _s._blocked = on; _s._blockedBy = OperatorId; }
                     SendControl(JsonSerializer.Serialize(new { t = "blocked", on = _s._blocked }));
                     _s.InputBlockChanged?.Invoke(_s._blocked, OperatorName);
                     break;
@@ -516,7 +522,7 @@ internal sealed class AgentSession : IAsyncDisposable
                 }
             }
             catch (Exception e) { if (!_closed) Log.Write("Host: ekran gönderilemedi: " + e.Message); }
-            finally { _encoder?.Dispose(); }
+            finally { _encoder?.Dispose(); _encoder = null; }
         }
 
         static uint Hash(byte[] b)

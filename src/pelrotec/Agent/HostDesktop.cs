@@ -14,6 +14,8 @@ internal static class DesktopSwitch
 
     public static bool Enabled { get; set; }
 
+    [ThreadStatic] static nint _threadDesktop;   // iş parçacığının şu anki masaüstü tutamacı
+
     [DllImport("user32.dll", SetLastError = true)]
     static extern nint OpenInputDesktop(uint flags, bool inherit, uint access);
 
@@ -32,7 +34,9 @@ internal static class DesktopSwitch
         if (!Enabled) return;
         var desk = OpenInputDesktop(0, false, GENERIC_ALL);
         if (desk == 0) return;
-        if (!SetThreadDesktop(desk)) CloseDesktop(desk);
+        if (!SetThreadDesktop(desk)) { CloseDesktop(desk); return; }
+        if (_threadDesktop != 0) CloseDesktop(_threadDesktop);
+        _threadDesktop = desk;
     }
 
     /// <summary>Girdi masaüstünün adı ("Default", "Winlogon"...); okunamazsa null.</summary>

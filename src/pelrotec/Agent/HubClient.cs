@@ -30,6 +30,7 @@ public sealed class HubClient : IAsyncDisposable
     private int _nextId;
     private int _closedRaised;
     private readonly StringBuilder _incoming = new();
+    private readonly Decoder _utf8 = Encoding.UTF8.GetDecoder();   // bir karakter iki parçaya bölünebilir
 
     /// <summary>Server→client invocation; args are cloned JSON elements as the wire delivered them.</summary>
     public event Action<string, JsonElement[]>? MessageReceived;
@@ -129,7 +130,8 @@ public sealed class HubClient : IAsyncDisposable
             var buffer = new byte[16 * 1024];
             var result = await _ws.ReceiveAsync(new ArraySegment<byte>(buffer), ct);
             if (result.MessageType == WebSocketMessageType.Close) return null;
-            _incoming.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+            var chars = new char[_utf8.GetCharCount(buffer, 0, result.Count)];
+            _incoming.Append(chars, 0, _utf8.GetChars(buffer, 0, result.Count, chars, 0));
         }
     }
 
