@@ -75,6 +75,20 @@ public class MainWindowTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task Refreshing_with_an_expired_session_asks_to_sign_in_again()
+    {
+        var w = await OpenAsync(ServerFixture.ColleagueEmail, ServerFixture.ColleaguePassword);
+        Shared.Run(() => { ((System.Windows.Forms.Timer)typeof(MainWindow).GetField("_poll", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(w)!).Stop(); return 0; });
+        using (var api = server.Api(OperatorSettings.Load().GetToken())) await api.LogoutAsync();
+        Shared.Form.BeginInvoke(new Action(() => Ui.Find<Button>(w, b => b.Text == "Yenile")!.PerformClick()));
+        LoginForm? login = null;
+        await Ui.Until(() => (login = Shared.Run(() => Application.OpenForms.OfType<LoginForm>().FirstOrDefault())) != null, "no sign-in after the refresh failed");
+        Shared.Run(() => { login!.CancelButton.PerformClick(); return 0; });
+        await Ui.Until(() => Shared.Run(() => w.IsDisposed || !w.Visible), "main window open after sign-in was cancelled");
+        Shared.Run(() => { w.Dispose(); return 0; });
+    }
+
+    [Fact]
     public async Task Saving_a_new_title_keeps_the_photo_set_elsewhere()
     {
         OperatorSettings.DeletePhoto();

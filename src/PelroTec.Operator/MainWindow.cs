@@ -33,6 +33,7 @@ internal sealed class MainWindow : Form
     List<PocApi.ColleagueInviteItem> _inviteList = new();
     string _hint = "auto";
     string? _deviceSent;
+    Font? _waitingFont;
     bool _signingIn, _polling, _updateChecked;
 
     public bool CloseToTray { get; set; }
@@ -108,7 +109,7 @@ internal sealed class MainWindow : Form
             Act("Bağlan", async () => await ConnectRequestAsync(), true),
             Act("Üstlen", async () => await RequestActionAsync(r => _api.AssignAsync(r.Id, OperatorName))),
             Act("Listeden gizle", async () => await RequestActionAsync(r => _api.HideAsync(r.Id))),
-            Act("Yenile", async () => await RefreshRequestsAsync())));
+            Act("Yenile", async () => { try { await RefreshRequestsAsync(); } catch (Exception ex) { await HandleAsync(ex); } })));
 
         // adres defteri
         _groups = new TreeView { Dock = DockStyle.Left, Width = 220, BorderStyle = BorderStyle.None, HideSelection = false, Font = UiKit.F(10f) };
@@ -231,6 +232,7 @@ internal sealed class MainWindow : Form
     {
         if (ex is PocApiException { Code: "unauthenticated" })
         {
+            if (_signingIn) return true;   // giriş penceresi zaten açık: oradaki giriş bu isteği de karşılar
             _poll.Stop();
             _settings.SetToken(null);
             _settings.Save();
@@ -267,7 +269,7 @@ internal sealed class MainWindow : Form
         if (id != null && _api.LoggedIn && _deviceSent != id)
         {
             _deviceSent = id;
-            _ = _api.SetMyDeviceAsync(id).ContinueWith(t => { _ = t.Exception; }, TaskScheduler.Default);
+            _ = _api.SetMyDeviceAsync(id).ContinueWith(t => { if (t.Exception != null) _deviceSent = null; }, TaskScheduler.Default);
         }
     }
 
@@ -309,7 +311,7 @@ internal sealed class MainWindow : Form
             if (!string.IsNullOrEmpty(r.AssignedTo)) state += " · " + r.AssignedTo;
             if (r.CustomerOnline) state += " · müşteri çevrimiçi";
             var item = new ListViewItem(new[] { r.No, r.FullName, r.Subject, r.Group, r.CreatedAt.LocalDateTime.ToString("dd.MM HH:mm"), state });
-            if (r.Waiting) item.Font = new Font(_requests.Font, FontStyle.Bold);
+            if (r.Waiting) item.Font = _waitingFont ??= new Font(_requests.Font, FontStyle.Bold);
             if (r.Closed) item.ForeColor = UiKit.Muted;
             _requests.Items.Add(item);
             if (r.Id == selected) item.Selected = true;

@@ -97,6 +97,9 @@ internal sealed class PocApi : IDisposable
         using (res)
         {
             var body = await res.Content.ReadAsStringAsync();
+            // JSON olmayan hata sayfası (ağ geçidi, vekil sunucu): durum koduyla API hatası.
+            if (!res.IsSuccessStatusCode && TryTitle(body) is null && TryDetail(body) is null)
+                throw new PocApiException(((int)res.StatusCode).ToString(), res.StatusCode);
             using var doc = JsonDocument.Parse(body.Length == 0 ? "{}" : body);
             var r = doc.RootElement;
             if (!res.IsSuccessStatusCode)
