@@ -8,16 +8,21 @@ namespace PelroTec.Tests;
 [Collection("server")]
 public class HostFlowTests(ServerFixture server)
 {
-    [Fact]
-    public async Task An_operator_connects_by_id_sees_the_screen_and_sends_clipboard_text()
+    HostService NewHost(UiThread ui)
     {
-        var ui = UiThread.Shared;
         var key = HostConfig.NewKey();
-        var host = ui.Run(() => new HostService(ui.Form, new HostOptions
+        return ui.Run(() => new HostService(ui.Form, new HostOptions
         {
             Server = () => server.Url, Label = () => "Kasa PC", DeviceKey = () => key,
             Unattended = () => true, Notify = () => false,
         }));
+    }
+
+    [Fact]
+    public async Task An_operator_connects_by_id_sees_the_screen_and_sends_clipboard_text()
+    {
+        var ui = UiThread.Shared;
+        var host = NewHost(ui);
         await ui.Run(() => host.OpenAsync());
         await Ui.Until(() => host.Ready && host.ConnectId != null, "host not ready");
 
@@ -53,12 +58,7 @@ public class HostFlowTests(ServerFixture server)
     public async Task Pausing_while_the_id_is_requested_keeps_incoming_connections_closed_until_resumed()
     {
         var ui = UiThread.Shared;
-        var key = HostConfig.NewKey();
-        var host = ui.Run(() => new HostService(ui.Form, new HostOptions
-        {
-            Server = () => server.Url, Label = () => "Kasa PC", DeviceKey = () => key,
-            Unattended = () => true, Notify = () => false,
-        }));
+        var host = NewHost(ui);
         var opening = ui.Run(() => host.OpenAsync());
         await ui.Run(() => host.SetPausedAsync(true));
         await opening;
@@ -140,7 +140,7 @@ public class ConsentTests(ServerFixture server)
         await host.DisposeAsync();
     }
     [Fact]
-    public async Task An_approved_operator_locks_and_unlocks_the_customers_keyboard_and_mouse()
+    public async Task An_approved_operator_locks_and_unlocks_the_customers_keyboard_and_mouse_and_leaving_lifts_the_lock()
     {
         var (host, viewer) = await JoinAsync(_ => Task.FromResult(new ConsentAnswer(true, true, true)));
         var locked = new List<bool>();
@@ -151,22 +151,11 @@ public class ConsentTests(ServerFixture server)
         viewer.SendControl("{\"t\":\"block\",\"on\":false}");
         await Ui.Until(() => !viewer.RemoteInputBlocked && locked.Count == 2, "input not unlocked");
         Assert.Equal([true, false], locked);
-        await viewer.DisposeAsync();
-        await host.DisposeAsync();
-    }
-
-    [Fact]
-    public async Task The_lock_lifts_when_the_operator_who_set_it_leaves()
-    {
-        var (host, viewer) = await JoinAsync(_ => Task.FromResult(new ConsentAnswer(true, true, true)));
-        var locked = new List<bool>();
-        host.InputBlockChanged += (on, _) => locked.Add(on);
-        await Ui.Until(() => viewer.State == ViewerState.Connected && viewer.CustomerControl == true, "viewer not connected");
         viewer.SendControl("{\"t\":\"block\",\"on\":true}");
-        await Ui.Until(() => viewer.RemoteInputBlocked, "input not locked");
+        await Ui.Until(() => viewer.RemoteInputBlocked, "input not locked again");
         await viewer.LeaveAsync();
-        await Ui.Until(() => locked.Count == 2, "input still locked after the operator left");
-        Assert.Equal([true, false], locked);
+        await Ui.Until(() => locked.Count == 4, "input still locked after the operator left");
+        Assert.Equal([true, false, true, false], locked);
         await viewer.DisposeAsync();
         await host.DisposeAsync();
     }
