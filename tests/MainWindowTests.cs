@@ -89,6 +89,33 @@ public class MainWindowTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task A_selected_computer_or_colleague_stays_selected_when_the_book_refreshes()
+    {
+        using var api = server.Api(await server.SignInAsync(ServerFixture.OperatorEmail, ServerFixture.OperatorPassword));
+        await api.SaveComputerAsync(null, null, "444 555 666", null, false, "Seçili PC", "");
+        var w = await OpenAsync(ServerFixture.OperatorEmail, ServerFixture.OperatorPassword);
+        var refresh = typeof(MainWindow).GetMethod("RefreshBookAsync", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+        var page = Shared.Run(() => Ui.Find<TabPage>(w, p => p.Text == "Adres defteri")!);
+        var tree = Shared.Run(() => { ((TabControl)page.Parent).SelectedTab = page; return Ui.Find<TreeView>(page, _ => true)!; });
+        foreach (var node in new[] { "Tüm bilgisayarlar", "Ekip arkadaşları" })
+        {
+            await Shared.Run(() => (Task)refresh.Invoke(w, null)!);
+            var list = Shared.Run(() =>
+            {
+                tree.SelectedNode = tree.Nodes.Cast<TreeNode>().First(n => n.Text.StartsWith(node));
+                var l = Ui.Find<ListView>(page, l => l.Visible)!;
+                l.Items[l.Items.Count - 1].Selected = true;
+                return l;
+            });
+            var chosen = Shared.Run(() => list.SelectedItems[0].Text);
+            await Shared.Run(() => (Task)refresh.Invoke(w, null)!);
+            Assert.Equal(chosen, Shared.Run(() => list.SelectedItems.Count > 0 ? list.SelectedItems[0].Text : null));
+        }
+        Close(w);
+        await api.DeleteComputerAsync((await api.BookAsync()).Computers.Single(c => c.ConnectId == "444555666").Id);
+    }
+
+    [Fact]
     public async Task Saving_a_new_title_keeps_the_photo_set_elsewhere()
     {
         OperatorSettings.DeletePhoto();

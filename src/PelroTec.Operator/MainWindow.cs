@@ -361,6 +361,7 @@ internal sealed class MainWindow : Form
         catch (Exception ex) { await HandleAsync(ex); return; }
         _deleteGroup.Visible = _api.CanDeleteGroups;
         var selected = _groups.SelectedNode?.Tag;
+        var row = SelectedRow;
         _groups.BeginUpdate();
         _groups.Nodes.Clear();
         _groups.Nodes.Add(new TreeNode($"Tüm bilgisayarlar ({_bookComputers.Count})") { Tag = "all" });
@@ -369,15 +370,16 @@ internal sealed class MainWindow : Form
         _groups.Nodes.Add(new TreeNode($"Ekip arkadaşları ({_users.Count(u => !u.IsMe)})") { Tag = "team" });
         _groups.SelectedNode = _groups.Nodes.Cast<TreeNode>().FirstOrDefault(n => Equals(n.Tag, selected)) ?? _groups.Nodes[0];
         _groups.EndUpdate();
-        ShowComputers();
+        ShowComputers(row);
         foreach (var u in _users.Where(u => u.HasPhoto && !_photos.Images.ContainsKey(u.Id.ToString())))
             if (await _api.UserPhotoAsync(u.Id) is { } png && ToImage(png) is { } img) { _photos.Images.Add(u.Id.ToString(), img); ShowComputers(); }
     }
 
-    void ShowComputers()
+    void ShowComputers(Guid? kept = null)
     {
         var tag = _groups.SelectedNode?.Tag;
         var team = Equals(tag, "team");
+        kept ??= SelectedRow;
         _colleagues.Visible = team;
         _computers.Visible = !team;
         if (team)
@@ -385,15 +387,18 @@ internal sealed class MainWindow : Form
             _colleagues.Items.Clear();
             foreach (var u in _users.Where(u => !u.IsMe))
                 _colleagues.Items.Add(new ListViewItem(new[] { u.FullName, u.Title, UiKit.FormatId(u.ConnectId), u.Online ? "Çevrimiçi" : "Çevrimdışı" })
-                    { ImageKey = u.Id.ToString(), ForeColor = u.Online ? UiKit.Ink : UiKit.Muted, Tag = u });
+                    { ImageKey = u.Id.ToString(), ForeColor = u.Online ? UiKit.Ink : UiKit.Muted, Tag = u }).Selected = u.Id == kept;
             return;
         }
         var list = tag is Guid g ? _bookComputers.Where(c => c.GroupId == g) : _bookComputers;
         _computers.Items.Clear();
         foreach (var c in list)
             _computers.Items.Add(new ListViewItem(new[] { c.Alias.Length > 0 ? c.Alias : UiKit.FormatId(c.ConnectId), UiKit.FormatId(c.ConnectId), c.Description, c.Online ? "Çevrimiçi" : "Çevrimdışı", c.UpdatedBy ?? "" })
-                { ForeColor = c.Online ? UiKit.Ink : UiKit.Muted, Tag = c });
+                { ForeColor = c.Online ? UiKit.Ink : UiKit.Muted, Tag = c }).Selected = c.Id == kept;
     }
+
+    /// <summary>Görünen listede seçili bilgisayarın ya da ekip arkadaşının Id'si.</summary>
+    Guid? SelectedRow => (Equals(_groups.SelectedNode?.Tag, "team") ? _colleagues : _computers).SelectedItems.Cast<ListViewItem>().Select(i => (i.Tag as ComputerItem)?.Id ?? (i.Tag as UserItem)?.Id).FirstOrDefault();
 
     Guid? SelectedGroup => _groups.SelectedNode?.Tag is Guid g ? g : null;
 
